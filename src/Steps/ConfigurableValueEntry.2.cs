@@ -1,0 +1,10 @@
+namespace teltetro.Steps
+{
+    /// <summary>
+    /// A configurable setting that exposes its value untyped.
+    /// </summary>
+    public interface ConfigurableValueEntry
+    {
+        object Value { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+using Emgu.CV;
+using teltetro.Services;
+using Sebarf.Services.Interfaces;
+
+namespace teltetro.Steps
+{
+}

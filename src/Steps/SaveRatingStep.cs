@@ -1,0 +1,6 @@
+using teltetro.Services;
+using Sebarf.Services.Interfaces;
+
+namespace teltetro.Steps
+{
+}
