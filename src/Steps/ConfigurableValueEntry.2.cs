@@ -6,5 +6,6 @@ namespace teltetro.Steps
     public interface ConfigurableValueEntry
     {
         object Value { get; set; }
+        string Name { get; }
     }
 }

@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DexterLib;
-using Sebarf.BaseServices.Interfaces;
 using Sebarf.Diagnostics.Interfaces;
 using Sebarf.Services.Interfaces;
 using teltetro.Services;
 using teltetro.Steps.SupportStuff;
-using teltetro.Steps.Visualization;
 using Emgu.CV.Structure;
 using Emgu.CV.CvEnum;
 using Emgu.CV;
-using Emgu.CV.Util;
 
 namespace teltetro.Steps
 {

@@ -1,7 +1,6 @@
 using System;
 using Utils;
 using teltetro.Services;
-using Sebarf.Core.Interfaces.Services;
 using Sebarf.Services.Interfaces;
 
 namespace teltetro.Steps

@@ -7,7 +7,6 @@ using teltetro.Steps;
 using teltetro.Algorithm;
 using teltetro.Services;
 using Sebarf.Services.Interfaces;
-using Sebarf.Core.Interfaces.Services;
 
 namespace teltetro.Steps
 {

@@ -3,9 +3,7 @@ using System.Text;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using Sebarf.Services.Interfaces;
-using Emgu.CV.ML;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Util;
 using teltetro.Services;
 
 namespace teltetro.Steps

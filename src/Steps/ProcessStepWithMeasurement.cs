@@ -3,7 +3,6 @@ using System.Windows.Markup;
 using System.ComponentModel;
 using Utils;
 using Sebarf.Diagnostics.Interfaces;
-using Sebarf.Core.Interfaces.Services;
 using Sebarf.Services.Interfaces;
 using teltetro.Services;
 

@@ -7,7 +7,7 @@ using Sebarf.Services.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MathNet.Numerics.Interpolation.Algorithms;
+using MathNet.Numerics.Interpolation;
 
 namespace teltetro.Steps
 {
@@ -69,10 +69,8 @@ namespace teltetro.Steps
               {
                 ind[i] = i;
               }
-              CubicSplineInterpolation x = new CubicSplineInterpolation();
-              x.Init(ind, points.Select(p => (double)p.X).ToArray());
-              CubicSplineInterpolation y = new CubicSplineInterpolation();
-              y.Init(ind, points.Select(p => (double)p.Y).ToArray());
+              CubicSpline x = CubicSpline.InterpolateNatural(ind, points.Select(p => (double)p.X).ToArray());
+              CubicSpline y = CubicSpline.InterpolateNatural(ind, points.Select(p => (double)p.Y).ToArray());
               points.Clear();
               // Samples the splines every 0.2 index units, about five points per segment, with the
               // index as the spline parameter.
