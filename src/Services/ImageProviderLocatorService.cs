@@ -96,9 +96,9 @@ namespace teltetro.Services
 
         public void UpdateImage(string id)
         {
-            // Re-assigning the same value is meant to trigger change notification in ImageEntry,
-            // if its setter raises one. An unknown id throws KeyNotFoundException.
-            m_entryById[id].ImageData = m_entryById[id].ImageData;
+            // Tells whatever shows the image that it changed. An unknown id throws
+            // KeyNotFoundException.
+            m_entryById[id].Refresh();
         }
     }
 }

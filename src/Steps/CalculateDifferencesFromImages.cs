@@ -59,7 +59,7 @@ namespace teltetro.Steps
                 ImageProviderService.SetImage(ImageProviderId, toreturn);
             }
 
-            return LastImage;
+            return toreturn;
         }
 
         private void OnReset(object sender, System.EventArgs args)

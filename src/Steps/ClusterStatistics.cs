@@ -12,6 +12,8 @@ namespace teltetro.Steps
     {
         protected override IList<Cluster> OnProcess(IList<Cluster> toProcess)
         {
+            if (toProcess == null)
+                return toProcess;
             var min = Int32.MaxValue;
             var max = 0;
             var avg = 0;

@@ -38,10 +38,13 @@ namespace teltetro.Steps
             if (IsEnable)
             {
                 // the initial image is 3D, but we cannot equalize the histogram for a 3D image
-                // Thus, we first split the color channels.
-                toProcess[0]._EqualizeHist();
-                toProcess[1]._EqualizeHist();
-                toProcess[2]._EqualizeHist();
+                // Thus, we first split the color channels, and write each equalised one back.
+                for (int i = 0; i < 3; i++)
+                {
+                    var channel = toProcess[i];
+                    channel._EqualizeHist();
+                    toProcess[i] = channel;
+                }
             }
             // Needs ImageProviderService even though the service is optional. A Lab copy is
             // published and toProcess itself stays BGR.
