@@ -69,7 +69,7 @@ namespace teltetro.Tests
         public void DENCLUEGroupsNeighboursIntoClustersOfAtLeastTheMinimalSize()
         {
             var candidates = new ColoredPoint[30, 20];
-            foreach (var p in Start.Square(2, 2, 4).Concat(Start.Square(20, 10, 4)).Concat(Start.Square(10, 16, 1)))
+            foreach (var p in Start.Square(2, 2, 4).Concat(Start.Square(20, 10, 4)).Concat(Start.Square(10, 15, 2)))
             {
                 candidates[p.P.X, p.P.Y] = p;
             }

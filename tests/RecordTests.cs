@@ -29,7 +29,7 @@ namespace teltetro.Tests
         [Fact]
         public void ConditionEvaluaterPublishesTheLabelOfTheFirstLineThatHolds()
         {
-            var step = new ConditionEvaluater { StatisticValueField = "X" };
+            var step = new ConditionEvaluater { StatisticValueField = "X", Condition3 = "value >= 0 --> Any" };
             var locator = Start.Wire(step);
             var statistics = locator.Get<IStatisticValuesProviderService>();
 
@@ -39,7 +39,7 @@ namespace teltetro.Tests
             statistics.SetStatisticValue("X", 50);
             step.Process(null);
             Assert.Equal("Normal Emotion", locator.Statistic("Out"));
-            statistics.SetStatisticValue("X", 1000);
+            statistics.SetStatisticValue("X", -5);
             step.Process(null);
             Assert.Equal("Normal Emotion", locator.Statistic("Out"));
         }

@@ -39,8 +39,8 @@ namespace teltetro.Tests
             var step = new ConditionEvaluater
             {
                 StatisticValueField = "X",
-                Condition1 = "1 < value < 5 --> Wrong",
-                Condition2 = "value > 1",
+                Condition1 = "value > 1",
+                Condition2 = "1 < value < 5 --> Wrong",
                 Condition3 = "value > 1 && && value < 100 --> Right"
             };
             var locator = Start.Wire(step);
