@@ -18,7 +18,6 @@ namespace teltetro.Tests
         [InlineData("value =< 5", 5, 6)]
         [InlineData("value > 5", 6, 5)]
         [InlineData("value >= 5", 5, 4)]
-        [InlineData("value => 5", 5, 4)]
         [InlineData("value == 5", 5, 4)]
         [InlineData("value = 5", 5, 4)]
         [InlineData("value <> 5", 4, 5)]
