@@ -41,8 +41,8 @@ namespace Sebarf.Core.Interfaces
 namespace Sebarf.Services
 {
     /// <summary>
-    /// Holds service objects by every interface and class they have; a later registration for the
-    /// same type wins.
+    /// Holds service objects by every interface they have; a later registration for the same
+    /// interface wins.
     /// </summary>
     public class ServiceLocatorService : IServiceLocatorService
     {
@@ -51,10 +51,6 @@ namespace Sebarf.Services
         public void RegisterService(object service)
         {
             foreach (var type in service.GetType().GetInterfaces())
-            {
-                m_services[type] = service;
-            }
-            for (var type = service.GetType(); type != typeof(object); type = type.BaseType)
             {
                 m_services[type] = service;
             }
