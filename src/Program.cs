@@ -105,21 +105,12 @@ namespace teltetro
             {
                 disposable.DoInit();
             }
-            try
+            // The source is not cleaned up: a polling thread may still query it. It ends with the process.
+            for (int frame = 0; frame < frames; frame++)
             {
-                for (int frame = 0; frame < frames; frame++)
+                foreach (var chain in chains.Where(c => c.CanProcessItem(source)))
                 {
-                    foreach (var chain in chains.Where(c => c.CanProcessItem(source)))
-                    {
-                        chain.ProcessItem(source);
-                    }
-                }
-            }
-            finally
-            {
-                if (disposable != null)
-                {
-                    disposable.DoCleanUp();
+                    chain.ProcessItem(source);
                 }
             }
             return true;

@@ -28,17 +28,16 @@ namespace teltetro.Tests
         }
 
         [Fact]
-        public void AFolderOfFramesLoopsAndIsScaledDown()
+        public void AFolderOfFramesLoopsInTheNamesOrderAndIsScaledDown()
         {
             var folder = Start.Folder();
-            Start.Filled(64, 48, new Bgr(0, 0, 255)).Save(Path.Combine(folder, "a.jpg"));
             Start.Filled(64, 48, new Bgr(255, 0, 0)).Save(Path.Combine(folder, "b.jpg"));
+            Start.Filled(64, 48, new Bgr(0, 0, 255)).Save(Path.Combine(folder, "a.jpg"));
 
             var frames = RunSource(3, new ImagesFromDiskAsCaptureSource { DictionaryImagesPath = folder, ScaleFactor = 1 }).Items;
 
             Assert.All(frames, f => Assert.Equal(new Size(32, 24), f.Size));
-            Assert.NotEqual(frames[0].Data[10, 10, 0], frames[1].Data[10, 10, 0]);
-            Assert.Equal(frames[0].Data[10, 10, 0], frames[2].Data[10, 10, 0]);
+            Assert.Equal(new[] { true, false, true }, frames.Select(f => f.Data[10, 10, 2] > 200));
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace teltetro.Tests
             };
 
             Assert.True(Program.Run(locator, chains, 8));
+            // The poller still draws the circles after the run.
+            Assert.NotEmpty(((OnTheFlyGeneratedImagesAsCaptureSource)locator.Get<ICaptureSourceLocatorService>().GetAvailableSources()[0]).MovingElements);
             ((teltetro.Steps.NextImageProvider)chains[0]).DoSynchronize = false;
 
             Assert.True(mostMovements > 0);

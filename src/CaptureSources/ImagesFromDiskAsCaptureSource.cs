@@ -101,7 +101,7 @@ namespace teltetro.CaptureSources
         {
             // DictionaryImagesPath must point to an existing folder before init, or
             // Directory.GetFiles throws.
-            m_imagesPath = Directory.GetFiles(DictionaryImagesPath, "*.jpg");
+            m_imagesPath = Directory.GetFiles(DictionaryImagesPath, "*.jpg").OrderBy(p => p, StringComparer.Ordinal).ToArray();
             m_isWorking = true;
             m_workerThread = new Thread(Worker);
             m_workerThread.Start();
