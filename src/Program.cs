@@ -40,7 +40,7 @@ namespace teltetro
             {
                 Console.Error.WriteLine("no capture source is available");
             }
-            // NextImageProvider's polling thread is a foreground thread.
+            // The folder source's preloading thread is a foreground thread.
             Environment.Exit(ran ? 0 : 1);
             return 0;
         }

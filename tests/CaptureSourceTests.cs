@@ -89,7 +89,8 @@ namespace teltetro.Tests
         {
             var folder = Start.Folder();
             Directory.SetCurrentDirectory(folder);
-            FFmpeg("-f lavfi -i testsrc=size=320x240:rate=25 -t 1 -c:v mjpeg v.avi");
+            // Shorter than a second.
+            FFmpeg("-f lavfi -i testsrc=size=320x240:rate=25 -t 0.5 -c:v mjpeg v.avi");
 
             var frames = RunSource(2, new WMVVideoBasedCaptureSource { VideoPath = "v.avi" }).Items;
 

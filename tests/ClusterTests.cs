@@ -30,9 +30,17 @@ namespace teltetro.Tests
         /// </summary>
         private static IList<Cluster> TwoFrames(ProcessStepWithMeasurement<IList<IList<ColoredPoint>>> step, IServiceLocatorService locator)
         {
-            step.Process(new List<IList<ColoredPoint>> { Start.Square(10, 10, 4) });
+            return TwoFrames(step, locator, new[] { 10 }, new[] { 13 });
+        }
+
+        /// <summary>
+        /// Square clusters of side 4 at these columns and row 10, in one frame and the next.
+        /// </summary>
+        private static IList<Cluster> TwoFrames(ProcessStepWithMeasurement<IList<IList<ColoredPoint>>> step, IServiceLocatorService locator, int[] first, int[] second)
+        {
+            step.Process(first.Select(x => Start.Square(x, 10, 4)).ToList());
             locator.Get<ITimeService>().IncreaseTime();
-            return (IList<Cluster>)step.Process(new List<IList<ColoredPoint>> { Start.Square(13, 10, 4) });
+            return (IList<Cluster>)step.Process(second.Select(x => Start.Square(x, 10, 4)).ToList());
         }
 
         private static Cluster Moved()
@@ -45,24 +53,25 @@ namespace teltetro.Tests
         {
             var step = new FindDifferencesBetweenImages();
             var locator = Start.Wire(step);
-            var before = Lab(4, 1, 100);
-            var after = Lab(4, 1, 100);
-            new byte[,] { { 90, 80, 70 }, { 70, 70, 70 }, { 98, 98, 98 }, { 0, 0, 0 } }.Cast<byte>().Select((v, i) => after.Data[0, i / 3, i % 3] = v).ToArray();
+            var before = Lab(5, 1, 100);
+            var after = Lab(5, 1, 100);
+            // The last pixel got brighter.
+            new byte[,] { { 90, 80, 70 }, { 70, 70, 70 }, { 98, 98, 98 }, { 0, 0, 0 }, { 130, 130, 130 } }.Cast<byte>().Select((v, i) => after.Data[0, i / 3, i % 3] = v).ToArray();
             Func<ColoredPoint[,]> compare = () =>
             {
                 locator.Get<IResetHandlerService>().DoReset();
-                locator.Get<IImageValidRegionProvider>().InvalidRegionByRowAndColumn = new bool[1, 4];
+                locator.Get<IImageValidRegionProvider>().InvalidRegionByRowAndColumn = new bool[1, 5];
                 locator.Get<IImageValidRegionProvider>().InvalidRegionByRowAndColumn[0, 3] = true;
                 Assert.Null(step.Process(before));
                 return (ColoredPoint[,])step.Process(after);
             };
 
-            Assert.Equal(new[] { true, true, false, false }, compare().Cast<ColoredPoint>().Select(p => p != null));
+            Assert.Equal(new[] { true, true, false, false, true }, compare().Cast<ColoredPoint>().Select(p => p != null));
             step.MaxThresholdValue = 80;
-            Assert.Equal(new[] { true, false, false, false }, compare().Cast<ColoredPoint>().Select(p => p != null));
+            Assert.Equal(new[] { true, false, false, false, false }, compare().Cast<ColoredPoint>().Select(p => p != null));
             step.UseManhattenDistanceMethod = false;
             step.MaxThresholdValue = 500;
-            Assert.Equal(new[] { false, true, false, false }, compare().Cast<ColoredPoint>().Select(p => p != null));
+            Assert.Equal(new[] { false, true, false, false, true }, compare().Cast<ColoredPoint>().Select(p => p != null));
         }
 
         [Fact]
@@ -94,11 +103,11 @@ namespace teltetro.Tests
 
             var clusters = (IList<IList<ColoredPoint>>)step.Process(image);
 
-            Assert.Equal(8, clusters.Count);
+            Assert.Equal(15, clusters.Count);
             Assert.All(clusters, c => Assert.Equal(100, c.Count));
             Assert.Equal(new Point(3, 12), clusters[1][32].P);
             Assert.Equal(7, clusters[1][32].Color.X);
-            Assert.Equal(8, locator.Statistic("Clusters.Found"));
+            Assert.Equal(15, locator.Statistic("Clusters.Found"));
         }
 
         [Fact]
@@ -110,6 +119,14 @@ namespace teltetro.Tests
 
             Assert.Equal(14.5, moved.Single().AverageXValue);
             Assert.Equal(11.5, moved.Single().PreviousCluster.AverageXValue);
+            // With no frame between two clusters, the next frame's cluster still follows.
+            var next = new FindMovementBetweenClustersByUsingService { MaxFramesBetweenTwoCluster = 0 };
+            Assert.Single(TwoFrames(next, Start.Wire(next)));
+            // The farthest pair seen costs the most, and still is a link.
+            var far = new FindMovementBetweenClustersByUsingService();
+            var locator = Start.Wire(far);
+            TwoFrames(far, locator, new[] { 10, 100 }, new[] { 13, 140 });
+            Assert.Equal(2, locator.Statistic("Movements.Found"));
         }
 
         [Fact]
@@ -126,6 +143,10 @@ namespace teltetro.Tests
             Assert.Equal(11.5, moved.Single().PreviousCluster.AverageXValue);
             Assert.Equal(1, locator.Statistic("Movements.Found"));
             Assert.True(File.Exists(Path.Combine(folder, "data.txt")) && File.Exists(Path.Combine(folder, "Movement.nom")));
+            // A solver that fails (the start, which wants other arguments) leaves no result.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "teltetro.exe"), "lplc.exe", true);
+            Assert.Throws<InvalidOperationException>(() => new DoMatchingWithLPLService().FindMatch(new int[1, 1]));
+            Assert.False(File.Exists(Path.Combine(folder, "Movement.nom")));
         }
 
         [Fact]
@@ -136,8 +157,17 @@ namespace teltetro.Tests
 
             var moved = TwoFrames(step, locator);
 
-            Assert.NotNull(moved.Single().PreviousCluster);
+            Assert.Equal(14.5, moved.Single().AverageXValue);
+            Assert.Equal(11.5, moved.Single().PreviousCluster.AverageXValue);
             Assert.Equal(1, locator.Statistic("Movements.Found"));
+            // A cluster between two older ones follows only one of them.
+            var between = new FindMovementBetweenClustersByUsingServiceByListStructure();
+            locator = Start.Wire(between);
+            Assert.Single(TwoFrames(between, locator, new[] { 10, 20 }, new[] { 15 }));
+            Assert.Equal(1, locator.Statistic("Movements.Found"));
+            // With a heavy distance, the far one costs more than the int range: the near one wins.
+            var heavy = new FindMovementBetweenClustersByUsingServiceByListStructure { WeightOfDistance = 3 };
+            Assert.Equal(11.5, TwoFrames(heavy, Start.Wire(heavy), new[] { 10, 36 }, new[] { 12 }).Single().PreviousCluster.AverageXValue);
         }
 
         [Fact]
@@ -153,13 +183,17 @@ namespace teltetro.Tests
         }
 
         [Fact]
-        public void FindMovementBetweenClusters3LinksTheTwoClusters()
+        public void FindMovementBetweenClusters3LinksTheClustersWithinThePercentWindow()
         {
-            var step = new FindMovementBetweenClusters3();
+            // The later cluster scores -566 and the earlier -316, not within 10 percent.
+            var strict = new FindMovementBetweenClusters3();
+            Assert.Empty(TwoFrames(strict, Start.Wire(strict)));
+            var step = new FindMovementBetweenClusters3 { PossibleMatchingPointsDifferentsPercent = 50 };
 
             var moved = TwoFrames(step, Start.Wire(step)).Single();
 
             Assert.Equal(new[] { 11.5, 14.5 }, new[] { moved.AverageXValue, moved.PreviousCluster.AverageXValue }.OrderBy(x => x));
+            Assert.Equal(3 * 3, moved.HulPerimeterSize);
         }
 
         [Fact]
@@ -181,6 +215,13 @@ namespace teltetro.Tests
             var manual = (ManualRatingReaderCSV)locator.Statistic("ManualRating");
             Assert.Equal(new[] { 1, 3 }, manual.lRatingManual);
             Assert.Equal(5, manual.RatingManualStartFrame);
+            // After a reset the file is read anew; a cluster that stayed in place has no activity.
+            File.WriteAllLines(ratings, new[] { "FrameNr;Rating", "9;2" });
+            locator.Get<IResetHandlerService>().DoReset();
+            locator.Get<ICurrentImageInformationProviderService>().SetImageSize(new Size(100, 100));
+            step.Process(new List<Cluster> { new Cluster(Start.Square(10, 10, 4), 1) { PreviousCluster = new Cluster(Start.Square(10, 10, 4), 0) } });
+            Assert.Equal(9, manual.RatingManualStartFrame);
+            Assert.Equal(0.0, locator.Statistic("MovementActivity@AverageClusterActivity"));
         }
 
         [Fact]
@@ -207,6 +248,9 @@ namespace teltetro.Tests
 
             Assert.Equal(200, image.Data[6, 9, 0]);
             Assert.Equal(0, image.Data[12, 12, 0]);
+            // Without the optional image locator the regions are kept and not drawn.
+            step.ImageLocatorService = null;
+            step.Process(new List<Cluster> { Moved() });
         }
 
         [Fact]
@@ -235,7 +279,7 @@ namespace teltetro.Tests
         public void TheDemoVideoShowsTheRatingsAndIsWritten()
         {
             var video = Path.Combine(Start.Folder(), "demo.mpg");
-            var demo = new DemoVideoLayouter { WriteVideo = true, FileName = video };
+            var demo = new DemoVideoLayouter { FileName = video };
             var step = new AnalyseMovement { NextStep = demo };
             var locator = Start.Wire(step);
             locator.Get<ICurrentImageInformationProviderService>().SetImageSize(new Size(40, 30));
@@ -243,7 +287,14 @@ namespace teltetro.Tests
             locator.Get<IImageProviderService>().SetImage("NextImageProvider.ImageData", image);
 
             step.Process(new List<Cluster> { Moved() });
+            demo.WriteVideo = true;
+            step.Process(new List<Cluster> { Moved() });
             var shown = locator.Image("DemoVideo");
+            // Without the optional image services nothing is shown.
+            demo.ImageProviderService = null;
+            step.Process(new List<Cluster> { Moved() });
+            demo.ImageLocatorService = null;
+            step.Process(new List<Cluster> { Moved() });
             locator.Get<IResetHandlerService>().DoReset();
 
             Assert.Equal(128, shown.Data[0, 25, 1]);

@@ -83,6 +83,17 @@ namespace teltetro.Tests
 
             Assert.Equal(new[] { "A;", "2;" }, File.ReadAllLines(file));
             Assert.Equal(2, Directory.GetFiles(folder, "*.csv").Length);
+            // A file that can't be opened again is written to after the next reset that opens it.
+            var gone = Path.Combine(folder, "gone");
+            Directory.CreateDirectory(gone);
+            step.FileName = Path.Combine(gone, "S.csv");
+            Directory.Delete(gone, true);
+            locator.Get<IResetHandlerService>().DoReset();
+            step.Process(null);
+            Directory.CreateDirectory(gone);
+            locator.Get<IResetHandlerService>().DoReset();
+            step.Process(null);
+            Assert.Equal(new[] { "A;", "2;" }, File.ReadAllLines(step.FileName));
         }
 
         [Fact]
@@ -96,8 +107,9 @@ namespace teltetro.Tests
 
             step.Process(null);
             ((ImageProviderLocatorService)locator.Get<IImageLocatorService>()).UpdateImage("I");
+            locator.Get<IImageProviderService>().SetImage("I", new Image<Lab, byte>(2, 2));
 
-            Assert.Equal(2, told);
+            Assert.Equal(3, told);
         }
 
         [Fact]

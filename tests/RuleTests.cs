@@ -85,6 +85,10 @@ namespace teltetro.Tests
             Assert.Equal("0>1:5", match(new[,] { { n, 5, n }, { n, n, n }, { n, n, n } }));
             Assert.Equal("1>2:9", match(new[,] { { n, n, 5 }, { n, n, 9 }, { n, n, n } }));
             Assert.Equal("1>0:7", match(new[,] { { n, 3, n }, { 7, n, n }, { n, n, n } }));
+            // 0 has only 2, which 1 contests with 1>4; 3 has only 4: each takes its own.
+            Assert.Equal("3>4:6 0>2:5", match(new[,] { { n, n, 5, n, n }, { n, n, 3, n, 4 }, { n, n, n, n, n }, { n, n, n, n, 6 }, { n, n, n, n, n } }));
+            // 0 and 1 have only 3, which 2 contests; only the swapped pass finds 2>4, then 1 wins 3.
+            Assert.Equal("2>4:8 1>3:6", match(new[,] { { n, n, n, 5, n }, { n, n, n, 6, n }, { n, n, n, 7, 8 }, { n, n, n, n, n }, { n, n, n, n, n } }));
         }
 
         [Fact]
@@ -143,6 +147,11 @@ namespace teltetro.Tests
             Assert.Equal(5, third.GetPosChangeDistance(5));
             Assert.Equal(2, third.GetDeepness(5));
             Assert.Equal(1, third.GetDeepness(1));
+            // The predecessor of second lies up and to the left; that of below straight down.
+            Assert.Equal(Math.PI + Math.Atan(4.0 / 3), second.AngleToPreviousCluster, 9);
+            var below = at(0, 0);
+            below.PreviousCluster = at(0, 3);
+            Assert.Equal(Math.PI / 2, below.AngleToPreviousCluster, 9);
         }
     }
 }

@@ -161,6 +161,12 @@ namespace teltetro.CaptureSources
 
     public abstract class Circle : IDrawableElement
     {
+        /// <summary>
+        /// One generator for all circles, since Random instances made within one clock tick share
+        /// their time-based seed and so their values.
+        /// </summary>
+        protected static readonly Random m_random = new Random();
+
         [ConfigurableValue] public System.Drawing.Point Point { get; set; }
 
         [ConfigurableValue] public int Radius { get; set; }
@@ -223,9 +229,10 @@ namespace teltetro.CaptureSources
 
                     break;
                 case BounderyBehavior.ModuloValues:
-                    // C# remainder keeps the sign of the dividend, so a negative offset takes
-                    // coordinates below zero instead of wrapping; a zero width or height throws.
-                    Point = new System.Drawing.Point((Point.X + XOffset) % imageWidth, (Point.Y + YOffset) % imageHeight);
+                    // C# remainder keeps the sign of the dividend, so the size is added once more
+                    // to wrap a negative offset too; a zero width or height throws.
+                    Point = new System.Drawing.Point(((Point.X + XOffset) % imageWidth + imageWidth) % imageWidth,
+                                                     ((Point.Y + YOffset) % imageHeight + imageHeight) % imageHeight);
                     break;
             }
         }
@@ -296,9 +303,7 @@ namespace teltetro.CaptureSources
             }
             else
             {
-                // A new Random per frame can yield identical values when frames are produced
-                // quickly, because of the time-based seed.
-                Random rand = new Random();
+                Random rand = m_random;
                 // Each step ranges from -Distance up to Distance minus one, so it leans one unit
                 // toward negative; a negative Distance throws.
                 XDirection = rand.Next(-Distance, Distance);
@@ -383,7 +388,7 @@ namespace teltetro.CaptureSources
     {
         public override void CalculateForNextFrame(int imageWidth, int imageHeight, int minVelocity, int maxVelocity)
         {
-            Random rand = new Random();
+            Random rand = m_random;
             // Values 6 to 10 out of 0 to 10 count as true, roughly 45 percent.
             var xVelocityIsPositive = rand.Next(0, 11) > 5;
             var yVelocityIsPositive = rand.Next(0, 11) > 5;

@@ -47,11 +47,18 @@ namespace teltetro.CaptureSources
 
         public void DoInit()
         {
+            DoCleanUp();
             m_captureDevice = new Capture(VideoPath);
         }
 
         public void DoCleanUp()
         {
+            // The capture holds the video file and its decoder until it is disposed.
+            var disposable = m_captureDevice as System.IDisposable;
+            if (disposable != null)
+            {
+                disposable.Dispose();
+            }
             m_captureDevice = null;
         }
 

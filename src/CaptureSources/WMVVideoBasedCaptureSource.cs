@@ -76,12 +76,12 @@ namespace teltetro.CaptureSources
                         DexterLib.MediaDetClass md = new DexterLib.MediaDetClass
                                                          {
                                                              Filename =
-                                                                 Directory.GetCurrentDirectory() + "\\" + VideoPath,
+                                                                 Path.Combine(Directory.GetCurrentDirectory(), VideoPath),
                                                              CurrentStream = 0
                                                          };
                         // Frame count from the stream length in seconds, e.g. 10 s at 30 fps gives
-                        // 300; the cast truncates before multiplying.
-                        int maxIndex = (int) md.StreamLength*framerate;
+                        // 300 and 0.5 s gives 15; the cast truncates the product.
+                        int maxIndex = (int) (md.StreamLength*framerate);
 
                         for (int i = 0; i < PreloadFactor; i++)
                         {
@@ -91,7 +91,7 @@ namespace teltetro.CaptureSources
                             {
                                 md = new DexterLib.MediaDetClass
                                          {
-                                             Filename = Directory.GetCurrentDirectory() + "\\" + VideoPath,
+                                             Filename = Path.Combine(Directory.GetCurrentDirectory(), VideoPath),
                                              CurrentStream = 0
                                          };
                             }
@@ -159,7 +159,7 @@ namespace teltetro.CaptureSources
             get
             {
                 // Checked against the current directory as a relative path, as frames are loaded
-                // from the current directory joined with VideoPath.
+                // from the current directory joined with VideoPath; an absolute path stays as it is.
                 return File.Exists(VideoPath);
             }
         }

@@ -107,7 +107,7 @@ namespace teltetro.Services
                                 }
                             }
 
-                            if (!isCorrect)
+                            if (isCorrect)
                             {
                                 //we chose only on line
                                 int fromIndex = connectionToTest.Key;
@@ -216,6 +216,23 @@ namespace teltetro.Services
             return data;
         }
 
+        /// <summary>
+        /// Swaps data[i, j] and data[j, i] in place.
+        /// </summary>
+        private static int[,] transpose(int[,] data)
+        {
+            for (int i = 0; i < data.GetLength(0); i++)
+            {
+                for (int j = i + 1; j < data.GetLength(0); j++)
+                {
+                    int score = data[i, j];
+                    data[i, j] = data[j, i];
+                    data[j, i] = score;
+                }
+            }
+            return data;
+        }
+
         private static Dictionary<int, IList<int>> calculateOutgoingConnection(int[,] data)
         {
             var d = new Dictionary<int, IList<int>>();
@@ -275,7 +292,10 @@ namespace teltetro.Services
             {
                 var before = m.Count;
                 m.AddRange(eleminateMultipleConnectionDeterministic(data, outConnection, inConnection));
-                m.AddRange(eleminateMultipleConnectionDeterministic(data, inConnection, outConnection));
+                // The swapped maps go with the transposed scores; their matches are turned round.
+                m.AddRange(eleminateMultipleConnectionDeterministic(transpose(data), inConnection, outConnection)
+                    .Select(x => new Match { FromIndex = x.ToIndex, ToIndex = x.FromIndex, Distance = x.Distance }));
+                transpose(data);
                 var after = m.Count;
                 wentDeterministic = after > before;
 

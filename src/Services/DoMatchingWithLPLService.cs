@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using Sebarf.Services.Interfaces;
+using Sebarf.Diagnostics.Interfaces;
 
 namespace teltetro.Services
 {
@@ -47,13 +48,18 @@ namespace teltetro.Services
             Process p = new Process();
             p.StartInfo = new ProcessStartInfo("lplc.exe", "Movement.lpl");
             p.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
+            string destPath = Directory.GetCurrentDirectory() + "\\Movement.nom";
+            // The result of an earlier run must not be taken for this one's.
+            File.Delete(destPath);
             p.Start();
-            // Blocks until the external solver exits; its exit code is not checked.
+            // Blocks until the external solver exits; a failed run throws.
             p.WaitForExit();
+            int exitCode = p.ExitCode;
+            p.Dispose();
+            Check.AssertException(exitCode == 0, "lplc.exe failed with exit code " + exitCode);
 
             List<Match> res = new List<Match>();
 
-            string destPath = Directory.GetCurrentDirectory() + "\\Movement.nom";
             string[] lines = File.ReadAllLines(destPath);
             foreach (string line in lines)
             {

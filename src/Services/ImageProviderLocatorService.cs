@@ -81,9 +81,10 @@ namespace teltetro.Services
                     {
                         if (m_entryById.ContainsKey(id))
                         {
-                            // An existing id keeps its entry and the collection position, and only
-                            // the data is swapped.
+                            // An existing id keeps its entry and the collection position; the data
+                            // is swapped and whatever shows it is told.
                             m_entryById[id].ImageData = image;
+                            m_entryById[id].Refresh();
                         }
                         else
                         {

@@ -28,7 +28,7 @@ namespace teltetro.Steps
     private bool m_attachedToService;
     private double m_historicalMaxActivity;
     private double m_historicalMaxCoverage;
-    private double m_historicalMinCoverage;
+    private double m_historicalMinCoverage = int.MaxValue;
     private bool m_useWeightedAverage;
     [ServiceRequest]public IStatisticValuesLocatorService StatisticValuesLocatorService{ get; set;}
 
@@ -104,8 +104,7 @@ namespace teltetro.Steps
     [ServiceRequest]public ICurrentCaptureSourceInformationLocatorService CurrentCaputerSourceService{ get; set;}
 
     /// <summary>
-    /// Starts high so the first activity value becomes the minimum; after a reset it is 0, so the
-    /// minimum then stays at 0 unless a rating goes negative.
+    /// Starts high so the first activity value becomes the minimum, also after a reset.
     /// </summary>
     private double m_historicalMinActivity = int.MaxValue;
     /// <summary>
@@ -139,8 +138,8 @@ namespace teltetro.Steps
       m_ActivityHistoryQueue.Clear();
       m_CoverageRatioHistoryQueue.Clear();
       m_historicalMaxActivity = 0;
-      m_historicalMinActivity = 0;
-      m_historicalMinCoverage = 0;
+      m_historicalMinActivity = int.MaxValue;
+      m_historicalMinCoverage = int.MaxValue;
       m_historicalMaxCoverage = 0;
       manualRating.Reset();
       m_attachedToService = false;

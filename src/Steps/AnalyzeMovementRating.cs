@@ -74,12 +74,11 @@ namespace teltetro.Steps
 
                 // factor that decreases mouvements that go back and forward
                 // at the same time the anti factor for corner movements
-                double badMovementProofFactor =
+                // A cluster that did not move has both distances 0 and gets the factor 0.
+                double badMovementProofFactor = mouventDistance + overallPositionDistance == 0 ? 0 :
                     ( mouventDistance - overallPositionDistance ) / 
                     ( mouventDistance + overallPositionDistance );
 
-                // For a cluster that did not move both distances are 0 and the factor becomes NaN,
-                // which also makes the sum NaN.
                 double percentMouvementDistance = mouventDistance * badMovementProofFactor;
 
                 double percentAbsPositionDistance =

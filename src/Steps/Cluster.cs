@@ -195,9 +195,9 @@ namespace teltetro.Steps
             Double dX = m_previousCluster.AverageXValue - AverageXValue;
             Double dY = m_previousCluster.AverageYValue - AverageYValue;
             DistanceToPreviousCluster = Math.Pow((dX*dX + dY*dY), 0.5);
-            // When dX is 0, dY/dX is ±infinity or NaN, so the angle is ±π/2 or NaN.
-            Double at = Math.Atan(dY/dX);
-            AngleToPreviousCluster = (dX > 0) ? at : Math.PI - at;
+            // The angle of (dX, dY), from 0 up to 2π; 0 when the two centres are the same.
+            Double at = Math.Atan2(dY, dX);
+            AngleToPreviousCluster = (at < 0) ? at + 2 * Math.PI : at;
         }
 
         /// <summary>

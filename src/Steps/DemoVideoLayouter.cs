@@ -119,17 +119,19 @@ namespace teltetro.Steps
                     (ManualRatingReaderCSV) StatisticValuesLocatorService["ManualRating"].Value;
                 m_activityRating = (AnalyseMovement.LimitedQueue) StatisticValuesLocatorService["ActivityRating"].Value;
                 m_cardinalRating = (AnalyzeMovementCardinalRating) StatisticValuesLocatorService["CardinalRating"].Value;
-
-                // The writer is created once at 25 fps, sized from the image size at this moment.
-                // Frames of another size written later would not match it.
-                if (WriteVideo)
-                {
-                    Size size = CurrentImageInformationLocatorService.GetImageSize();
-                    m_videoWriter = new VideoWriter(FileName, 25, size.Width, size.Height, true);
-                }
             }
 
-            if (IsEnable)
+            // The writer is created once at 25 fps, on the first frame with WriteVideo on, sized
+            // from the image size at that moment. Frames of another size written later would not
+            // match it.
+            if (WriteVideo && m_videoWriter == null)
+            {
+                Size size = CurrentImageInformationLocatorService.GetImageSize();
+                m_videoWriter = new VideoWriter(FileName, 25, size.Width, size.Height, true);
+            }
+
+            // Without the optional image locator there is no image to draw on.
+            if (IsEnable && ImageLocatorService != null)
             {
                 Image<Lab, byte> image = ImageLocatorService.GetImage(InputImageProvider);
                 if (image != null)
@@ -190,10 +192,11 @@ namespace teltetro.Steps
                         image.Draw(new Rectangle(x, y, width, 10), new Lab(214, 0, 0), 0);
                     }
 
-                    ImageProviderService.SetImage(ImageProviderId, image);
+                    if (ImageProviderService != null)
+                    {
+                        ImageProviderService.SetImage(ImageProviderId, image);
+                    }
 
-                    // m_videoWriter exists only if WriteVideo was true at setup. Turning
-                    // WriteVideo on later without a reset leaves it null here.
                     if (WriteVideo)
                     {
                         m_videoWriter.WriteFrame(image.Convert<Bgr, byte>());

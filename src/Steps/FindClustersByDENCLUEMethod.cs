@@ -61,9 +61,10 @@ namespace teltetro.Steps
                 new KeyValuePair<Point,ColoredPoint>(new Point(col,row),p)
             };
 
-            // The seed point is cleared but not added to the cluster, so a lone candidate produces
-            // an empty cluster.
+            // The seed point is cleared and added to the cluster, so a lone candidate produces a
+            // cluster of one point.
             candidates[col, row] = null;
+            cluster.Add(p);
 
             int counter = 0;
             do
@@ -80,7 +81,7 @@ namespace teltetro.Steps
                 {
                     for (int yd = rowMin; yd <= rowMax; yd++)
                     {
-                        if (yd == start.Key.X && xd == start.Key.Y) continue;
+                        if (xd == start.Key.X && yd == start.Key.Y) continue;
                         counter++;
                         var currentCandidate = candidates[xd, yd];
                         if (currentCandidate != null)

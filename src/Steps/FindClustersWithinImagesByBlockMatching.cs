@@ -78,11 +78,10 @@ namespace teltetro.Steps
 
             
           
-            // The test is strict, so partial blocks at the edges are dropped. An exact multiple
-            // also drops the last full block: width 40 with raster 20 gives one column, not two.
-            for (int i = 0; (i + 1) * RasterSize < toProcessImg.Width; i++)
+            // Partial blocks at the edges are dropped: width 50 with raster 20 gives two columns.
+            for (int i = 0; (i + 1) * RasterSize <= toProcessImg.Width; i++)
             {
-                for (int j = 0; (j + 1) * RasterSize < toProcessImg.Height; j++)
+                for (int j = 0; (j + 1) * RasterSize <= toProcessImg.Height; j++)
                 {
                     IList<ColoredPoint> cluster = new List<ColoredPoint>();
                     for (int x = 0; x < RasterSize; x++)

@@ -47,9 +47,9 @@ namespace teltetro.Steps
             // This must be at least as large as the image in rows and columns, or the lookup
             // throws.
             bool[,] invalidRegion = ImageValidRegionProvider.InvalidRegionByRowAndColumn;
-            // The subtraction is per channel and saturates at zero for bytes, so each channel
-            // difference is in 0..255.
-            Image<Lab, byte> rgbSub = first - second;
+            // The absolute difference per channel, so a channel that grows counts as well as one
+            // that falls; each channel difference is in 0..255.
+            Image<Lab, byte> rgbSub = first.AbsDiff(second);
             int min = MinThresholdValue;
             int max = MaxThresholdValue;
 

@@ -152,12 +152,12 @@ namespace teltetro.Steps
     {
       var cluster = new List<Steps.Cluster>();
 
-      // Clusters left unmatched by the last call go in first and keep their old Time, so their
-      // time penalty grows.
-      cluster.AddRange(m_oldCluster);
-      m_oldCluster.Clear();
       // Advances one tick per call; OnReset does not rewind it.
       m_time++;
+      // Clusters left unmatched by the last call go in first and keep their old Time, so their
+      // time penalty grows, until they are more than MaxFramesBetweenTwoCluster ticks old.
+      cluster.AddRange(m_oldCluster.Where(old => Math.Abs(old.Time - m_time) <= MaxFramesBetweenTwoCluster));
+      m_oldCluster.Clear();
       if (toProcess != null)
         foreach (var c in toProcess)
         {
@@ -167,10 +167,10 @@ namespace teltetro.Steps
           #region Find min/max x and min/max y
 
           double maxX = 0;
-          double minX = 0;
+          double minX = double.MaxValue;
 
           double maxY = 0;
-          double minY = 0;
+          double minY = double.MaxValue;
 
           double sumColorX = 0;
           double sumColorY = 0;
@@ -192,11 +192,11 @@ namespace teltetro.Steps
 
             if (maxX < x)
               maxX = x;
-            else if (minX > x)
+            if (minX > x)
               minX = x;
             if (maxY < y)
               maxY = y;
-            else if (minY > y)
+            if (minY > y)
               minY = y;
           }
 
@@ -258,9 +258,9 @@ namespace teltetro.Steps
 
         var first = list.First();
         list.RemoveAt(0);
-        // Takes the following entries until one whose score equals first's score × (1 +
-        // percent/100) exactly. With 10 percent and a score of -20, that value is -22.
-        var restList = list.TakeWhile(c => Math.Abs(c.DistanceToClusert - first.DistanceToClusert * (1 + PossibleMatchingPointsDifferentsPercent / 100.0)) > 0).ToArray();
+        // Takes the following entries while their score lies within percent of first's. With 10
+        // percent and a score of -20, that is up to -18.
+        var restList = list.TakeWhile(c => c.DistanceToClusert - first.DistanceToClusert <= Math.Abs(first.DistanceToClusert) * PossibleMatchingPointsDifferentsPercent / 100.0).ToArray();
         // With a single candidate, it is linked to first and removed so it can't be matched again;
         // first is not kept.
         if (restList.Length == 1)

@@ -245,15 +245,15 @@ namespace teltetro.Steps
             // Remove Cluster that are too old
             int maxTime = MaxFramesBetweenTwoCluster;
             int time = TimeService.GetTime();
-            // Clusters older than MaxFramesBetweenTwoCluster frames are dropped before the matrix
-            // is built.
-            m_availableClusters.RemoveAll(c => (time - c.Time) > maxTime);
+            // Clusters more than MaxFramesBetweenTwoCluster+1 frames old, which no match allows,
+            // are dropped before the matrix is built.
+            m_availableClusters.RemoveAll(c => (time - c.Time) > maxTime + 1);
 
             IList<Cluster> foundations = new List<Cluster>();
             IList<Cluster> endpoints = new List<Cluster>();
 
             // Row i is the newer candidate and column j the older one. Unmatched pairs hold
-            // (int)double.MinValue, which is int.MinValue after the cast.
+            // int.MinValue.
             int[,] costMap = new int[m_availableClusters.Count, m_availableClusters.Count];
 
             Cluster[] test = m_availableClusters.ToArray();
@@ -263,12 +263,12 @@ namespace teltetro.Steps
             double[] robustnessNormalizationValues = new double[NumberOfFramesUsedForRobustnessCalculation];
             if (DetectRobustMovementOverTime)
             {
-                // Cumulative sums 1, 1+1/1, 1+1/1+1/4, and so on, used to undo the 1/k² weighting
+                // Cumulative sums 1, 1+1/4, 1+1/4+1/9, and so on, used to undo the 1/k² weighting
                 // on chains of different length.
                 robustnessNormalizationValues[0] = 1.0;
                 for (int i = 1; i < NumberOfFramesUsedForRobustnessCalculation; ++i)
                 {
-                    robustnessNormalizationValues[i] = robustnessNormalizationValues[i - 1] + (1.0 / ((double)i * (double)i));
+                    robustnessNormalizationValues[i] = robustnessNormalizationValues[i - 1] + (1.0 / ((double)(i + 1) * (double)(i + 1)));
                 }
             }
 
@@ -324,8 +324,9 @@ namespace teltetro.Steps
                     }
 
                     // Costs are multiplied by 1000 before truncation so that fractional scores
-                    // survive the int conversion.
-                    costMap[i, j] = (int) cost;
+                    // survive the int conversion. A valid cost below the int range is held just
+                    // above int.MinValue, which means no link.
+                    costMap[i, j] = double.IsNegativeInfinity(cost) ? int.MinValue : (int) Math.Max(cost, int.MinValue + 1);
                 }
             }
 

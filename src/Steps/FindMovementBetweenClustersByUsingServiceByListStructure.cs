@@ -154,8 +154,9 @@ namespace teltetro.Steps
             if (time == 0)
                 return Double.MinValue;
 
-            // Only pairs whose first cluster belongs to the current frame are scored.
-            if (first.Time != TimeService.GetTime())
+            // Only pairs whose last cluster belongs to the current frame are scored, so each arc
+            // runs from an older cluster to a current one.
+            if (last.Time != TimeService.GetTime())
                 return Double.MinValue;
 
             var colourdifference = Math.Pow(Math.Pow(first.ColorY - last.ColorY, 2) + Math.Pow(first.ColorX - last.ColorX, 2) + Math.Pow(first.ColorZ - last.ColorZ, 2), 0.5);
@@ -252,28 +253,30 @@ namespace teltetro.Steps
                     tmpArc.Add(new MatchingServiceInputData.Arc
                                    {
                                        Capacity = 1, 
-                                       Cost = (int) matchProb * -1, 
+                                       Cost = (int) Math.Min(matchProb * -1, int.MaxValue), 
                                        FromIndex = j, 
                                        ToIndex = i
                                    });
 
-                   // Start and target arcs are added once per scored pair, so the same arc can
-                   // appear several times.
-                   tmpArc.Add(new MatchingServiceInputData.Arc
-                                  {
-                                      Capacity = 1,
-                                      Cost = 0,
-                                      FromIndex = startTimeIndex,
-                                      ToIndex = j
-                                  });
+                   // Start and target arcs are added once a cluster, so that a cluster gets at
+                   // most one successor and one predecessor.
+                   if (!tmpArc.Any(a => a.FromIndex == startTimeIndex && a.ToIndex == j))
+                       tmpArc.Add(new MatchingServiceInputData.Arc
+                                      {
+                                          Capacity = 1,
+                                          Cost = 0,
+                                          FromIndex = startTimeIndex,
+                                          ToIndex = j
+                                      });
 
-                    tmpArc.Add(new MatchingServiceInputData.Arc
-                                   {
-                                       Capacity = 1,
-                                       Cost = 0,
-                                       FromIndex = i,
-                                       ToIndex = targetTimeIndex
-                                   });
+                    if (!tmpArc.Any(a => a.FromIndex == i && a.ToIndex == targetTimeIndex))
+                        tmpArc.Add(new MatchingServiceInputData.Arc
+                                       {
+                                           Capacity = 1,
+                                           Cost = 0,
+                                           FromIndex = i,
+                                           ToIndex = targetTimeIndex
+                                       });
 
                 }
 

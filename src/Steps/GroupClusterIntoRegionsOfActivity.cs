@@ -147,9 +147,8 @@ namespace teltetro.Steps
                 // A region with two points or fewer no longer forms a hull and is dropped.
                 m_clouds.RemoveAll(cloud => !cloud.IsLiving);
 
-                // The locator service is optional, but this call needs it whenever the step is
-                // enabled.
-                Image<Lab, byte> image = ImageLocatorService.GetImage(ImageProviderId);
+                // The locator service is optional; without it nothing is drawn.
+                Image<Lab, byte> image = ImageLocatorService == null ? null : ImageLocatorService.GetImage(ImageProviderId);
                 if (image != null)
                 {
                     foreach (var cloud in m_clouds)

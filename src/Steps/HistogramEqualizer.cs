@@ -37,7 +37,7 @@ namespace teltetro.Steps
                 histogramEquailzedImage[2] = HistEqualize(toProcess[2]);
                 result = histogramEquailzedImage;
             }
-            if (ForwardImageToImageProvider)
+            if (ForwardImageToImageProvider && ImageProviderService != null)
             {
                 ImageProviderService.SetImage(ImageProviderId, result.Convert<Lab, byte>());
             }

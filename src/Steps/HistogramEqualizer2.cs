@@ -46,9 +46,9 @@ namespace teltetro.Steps
                     toProcess[i] = channel;
                 }
             }
-            // Needs ImageProviderService even though the service is optional. A Lab copy is
-            // published and toProcess itself stays BGR.
-            if (ForwardImageToImageProvider)
+            // Only with the optional ImageProviderService. A Lab copy is published and toProcess
+            // itself stays BGR.
+            if (ForwardImageToImageProvider && ImageProviderService != null)
             {
                 ImageProviderService.SetImage(ImageProviderId, toProcess.Convert<Lab, byte>());
             }

@@ -52,8 +52,8 @@ namespace teltetro.Steps
         .Convert<Bgr, byte>();
 
       }
-      // ImageProviderService is an optional service; turn this on only when one is available.
-      if (ForwardImageToImageProvider)
+      // ImageProviderService is an optional service; without one nothing is forwarded.
+      if (ForwardImageToImageProvider && ImageProviderService != null)
       {
         // Forwards a Lab copy, while the step still returns Bgr.
         ImageProviderService.SetImage(ImageProviderId, image.Convert<Lab, byte>());

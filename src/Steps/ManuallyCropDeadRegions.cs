@@ -49,11 +49,9 @@ namespace teltetro.Steps
                     {
                         throw new FormatException();
                     }
-                    // double.Parse uses the current culture, so in a culture whose decimal
-                    // separator is a comma, "," as the value separator can clash with decimal
-                    // input.
-                    double valueX = double.Parse(parts[0]);
-                    double valueY = double.Parse(parts[1]);
+                    // Parsed with the invariant culture, so the decimal separator is always ".".
+                    double valueX = double.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture);
+                    double valueY = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                     output.Add(new Point((int) valueX, (int) valueY));
                 }
                 return output.ToArray();
@@ -77,9 +75,7 @@ namespace teltetro.Steps
                 EvaluatePointsLists(value);
                 if (this.PropertyChanged != null)
                 {
-                    // The raised property name is "PointsLists", not "PolygonLists", so bindings
-                    // on PolygonLists are not notified by this event.
-                    PropertyChanged(this, new PropertyChangedEventArgs("PointsLists"));
+                    PropertyChanged(this, new PropertyChangedEventArgs("PolygonLists"));
                 }
             }
         }
@@ -203,9 +199,8 @@ namespace teltetro.Steps
                         // One malformed polygon discards all polygons, including ones already
                         // parsed, so no region is masked.
                         m_listOfPoints.Clear();
-                        // This early return skips resetting m_SizeCalculated, so the previous
-                        // usable-area statistic is kept.
-                        return;
+                        // The usable area is counted again below.
+                        break;
                     }
                 }
             }

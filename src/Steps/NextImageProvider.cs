@@ -61,6 +61,8 @@ namespace teltetro.Steps
 				// before the thread starts or its loop exits at once.
 				if (_DoSynchronize)
 				{
+					// The old poller must have ended, or it would keep running beside the new one.
+					m_tQueryier.Join();
 					_running = true;
 					createThread();
 				}
@@ -77,8 +79,8 @@ namespace teltetro.Steps
 		private bool _running = true;
 		public NextImageProvider()
 		{
-			// The polling thread starts in the constructor. It is not a background thread, so it
-			// keeps the process alive until _running is false.
+			// The polling thread starts in the constructor. It is a background thread, so it does
+			// not keep the process alive.
 			createThread();
 			
 			this.ImageProviderId = "NextImageProvider.ImageData";
@@ -86,7 +88,7 @@ namespace teltetro.Steps
 
 		private void createThread()
 		{
-			m_tQueryier = new Thread(QueryFrames);
+			m_tQueryier = new Thread(QueryFrames) { IsBackground = true };
 			m_tQueryier.Start();
 		}
 
@@ -104,7 +106,7 @@ namespace teltetro.Steps
 				// Unsynchronised path: pull a frame on the caller's thread.
 				Image<Bgr, byte> newImg = m_src.QueryImage();	
 				
-				if (ForwardImageToImageProvider)
+				if (ForwardImageToImageProvider && ImageProviderService != null)
 				{
 					ImageProviderService.SetImage(ImageProviderId, newImg.Clone().Convert<Lab, byte>());
 				}
@@ -125,15 +127,22 @@ namespace teltetro.Steps
 			// Blocks until the poller signals a new frame. The event auto-resets, so each frame is
 			// consumed at most once.
 			m_are.WaitOne();
-
-			if (ForwardImageToImageProvider)
+			// One frame for all that follows, however often the poller replaces m_img meanwhile.
+			// There is none when synchronisation was switched off before the first frame came.
+			Image<Bgr, byte> img = m_img;
+			if (img == null)
 			{
-				ImageProviderService.SetImage(ImageProviderId, m_img.Clone().Convert<Lab, byte>());
+				return null;
+			}
+
+			if (ForwardImageToImageProvider && ImageProviderService != null)
+			{
+				ImageProviderService.SetImage(ImageProviderId, img.Clone().Convert<Lab, byte>());
 			}
 
 			if (CurrentImageInformationProviderService != null)
 			{
-				CurrentImageInformationProviderService.SetImageSize(new Size(m_img.Width, m_img.Height));
+				CurrentImageInformationProviderService.SetImageSize(new Size(img.Width, img.Height));
 			}
 
 			if (ImageValidRegionProvider != null)
@@ -142,7 +151,7 @@ namespace teltetro.Steps
 			}
 
 			// A clone is returned because the poller may replace m_img at any time.
-			return m_img.Clone();
+			return img.Clone();
 		}
 
 		private void QueryFrames()

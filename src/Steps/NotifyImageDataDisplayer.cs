@@ -23,7 +23,9 @@ namespace teltetro.Steps
 
             // Runs synchronously on the UI dispatcher, because WPF images can only be refreshed on
             // their owning thread.
-            DispatcherLocatorService.GetDispatcher().Invoke(() => { foreach (var e in ImageLocatorService.Images) { e.Refresh(); }; });
+            // Both services are optional; without either there is nothing to refresh.
+            if (DispatcherLocatorService != null && ImageLocatorService != null)
+                DispatcherLocatorService.GetDispatcher().Invoke(() => { foreach (var e in ImageLocatorService.Images) { e.Refresh(); }; });
             return toProcess;
         }
     }

@@ -72,12 +72,12 @@ namespace teltetro.Steps
                 }
 
                 // Any failure leaves m_file as it was. After a Close above it may be a closed
-                // writer, not null.
+                // writer, not null, and nothing is written until a reset opens the file.
                 m_file = File.AppendText(value);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Logger.WriteInformation("The statistics file could not be opened: " + e.Message);
             }
         }
 
@@ -89,10 +89,17 @@ namespace teltetro.Steps
 
         protected override Object OnProcess(Object toProcess)
         {
-            if (this.IsEnable && m_file != null)
+            // A closed writer has no stream left.
+            if (this.IsEnable && m_file != null && m_file.BaseStream != null)
             {
                 ObservableCollection<StatisticValueEntry> entries = StatisticValuesLocatorService.StatisticsValues;
                 StringBuilder line = new StringBuilder();
+
+                //when number has changed needs refresh of header
+                if (m_countStatisticsValues != entries.Count)
+                {
+                    m_isHeaderWritten = false;
+                }
 
                 if (!m_isHeaderWritten)
                 {
@@ -121,13 +128,6 @@ namespace teltetro.Steps
                 m_file.WriteLine(line.ToString());
                 // Flushed every line so data survives an abrupt exit.
                 m_file.Flush();
-
-
-                //when number has changed needs refresh of header
-                if (m_countStatisticsValues != entries.Count)
-                {
-                    m_isHeaderWritten = false;
-                }
 
                 m_countStatisticsValues = entries.Count;
               

@@ -23,8 +23,9 @@ namespace teltetro.Steps
             else if (LastImage == toProcess)
             {
                 // Stores the inverse of the run length of distinct frames before the repeat; with
-                // goodcnt 4 this adds 0.25.
-                rates.Add(1.0d/goodcnt);
+                // goodcnt 4 this adds 0.25. A repeat of a repeat has no run.
+                if (goodcnt > 0)
+                    rates.Add(1.0d/goodcnt);
                 goodcnt = 0;
                 return null;
             }

@@ -73,8 +73,8 @@ namespace teltetro.Steps
               CubicSpline y = CubicSpline.InterpolateNatural(ind, points.Select(p => (double)p.Y).ToArray());
               points.Clear();
               // Samples the splines every 0.2 index units, about five points per segment, with the
-              // index as the spline parameter.
-              for (double i = 0; i < ind.Length; i += 0.2)
+              // index as the spline parameter, up to the oldest point.
+              for (double i = 0; i <= ind.Length - 1; i += 0.2)
               {
                 points.Add(new Point((int)(x.Interpolate(i)), (int)(y.Interpolate(i))));
               }

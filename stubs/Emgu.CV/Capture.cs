@@ -42,7 +42,7 @@ namespace Emgu.CV
         }
     }
 
-    public class Capture : ICapture
+    public class Capture : ICapture, IDisposable
     {
         private readonly Process m_ffmpeg;
         private readonly int m_width;
@@ -109,6 +109,18 @@ namespace Emgu.CV
         {
             var frame = QueryFrame();
             return frame == null ? null : frame.PyrDown();
+        }
+
+        /// <summary>
+        /// Ends ffmpeg, which holds the file, and closes its pipe.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!m_ffmpeg.HasExited)
+            {
+                m_ffmpeg.Kill();
+            }
+            m_ffmpeg.Dispose();
         }
     }
 

@@ -33,6 +33,7 @@ namespace teltetro.Steps.SupportStuff
         private void Init()
         {
             lRatingManual = new List<int>();
+            RatingManualStartFrame = null;
             MaxVal = 0;
             // MinVal starts at int.MaxValue and MaxVal at 0, so an empty file leaves them at those
             // values, and all-negative ratings leave MaxVal at 0.
@@ -73,8 +74,7 @@ namespace teltetro.Steps.SupportStuff
                             {
                                 MaxVal = value;
                             }
-                            // RatingManualStartFrame is not cleared by Init, so after Reset a new
-                            // file keeps the old start frame.
+                            // The first frame number of the file is the start frame.
                             if (RatingManualStartFrame == null)
                             {
                                 RatingManualStartFrame = framenr;
