@@ -23,11 +23,11 @@ namespace teltetro.Services
         /// all have no other option, and turns it into a match; the in and out maps are passed
         /// swapped on the second call so both directions are handled.
         /// </summary>
-        private static Match[] eleminateMultipleConnectionDeterministic(int[,] data, Dictionary<int, IList<int>> outConnection, Dictionary<int, IList<int>> inConnection)
+        private static Match[] eliminateMultipleConnectionDeterministic(int[,] data, Dictionary<int, IList<int>> outConnection, Dictionary<int, IList<int>> inConnection)
         {
             // Sources are visited by descending best score, and sources with no links go first
             // because int.MinValue sorts lowest.
-            List<Match> l = new List<Match>();
+            List<Match> matches = new List<Match>();
             //a cluster has a little predecessors as possible
             //and after each step, remove the two from all sets
 
@@ -51,7 +51,7 @@ namespace teltetro.Services
                     {
                         int fromIndex = connectionToTest.Key;
                         int toIndex = targetCluster;
-                        l.Add(CreateMatch(fromIndex, toIndex, data));
+                        matches.Add(CreateMatch(fromIndex, toIndex, data));
                         RemoveConnection(fromIndex, toIndex, inConnection, outConnection, data);
                     }
                     else if (incomingCluster.Count == 0)
@@ -65,10 +65,9 @@ namespace teltetro.Services
                         // All rivals point only at this target, so the highest score wins and the
                         // losing rivals are dropped along with it.
                         bool isCorrectSoFar = true;
-                        foreach (var ignore in incomingCluster)
+                        foreach (var rival in incomingCluster)
                         {
-                            var possibleOutgoingAlternativeToTest = ignore;
-                            if (outConnection[possibleOutgoingAlternativeToTest].Count > 1)
+                            if (outConnection[rival].Count > 1)
                             {
                                 isCorrectSoFar = false;
                             }
@@ -83,24 +82,23 @@ namespace teltetro.Services
                                         .OrderBy(x => x.Distance).Last().Index;
 
                             int toIndex = targetCluster;
-                            l.Add(CreateMatch(fromIndex, toIndex, data));
+                            matches.Add(CreateMatch(fromIndex, toIndex, data));
                             int[] all = incomingCluster.ToArray();
                             // Copied to an array first because RemoveConnection clears and edits
                             // incomingCluster while this loop runs.
-                            foreach (var increment in all)
+                            foreach (var rival in all)
                             {
-                                RemoveConnection(increment, toIndex, inConnection, outConnection, data);
+                                RemoveConnection(rival, toIndex, inConnection, outConnection, data);
                             }
                         }
                         else
                         {
                             bool isCorrect = true;
-                            foreach (var y in incomingCluster)
+                            foreach (var rival in incomingCluster)
                             {
-                                var possibleAlternativeMatching = y;
                                 // If any rival has nowhere else to go, this source gives way; the
                                 // match is taken only when every other rival has an alternative.
-                                if (outConnection[possibleAlternativeMatching].Count <= 1 && possibleAlternativeMatching != connectionToTest.Key)
+                                if (outConnection[rival].Count <= 1 && rival != connectionToTest.Key)
                                 {
                                     isCorrect = false;
                                     break;
@@ -112,15 +110,14 @@ namespace teltetro.Services
                                 //we chose only on line
                                 int fromIndex = connectionToTest.Key;
                                 int toIndex = targetCluster;
-                                l.Add(CreateMatch(fromIndex, toIndex, data));
+                                matches.Add(CreateMatch(fromIndex, toIndex, data));
                                 RemoveConnection(fromIndex, toIndex, inConnection, outConnection, data);
                             }
                         }
                     }
                 }
             }
-            var by = l.ToArray();
-            return by;
+            return matches.ToArray();
         }
 
         private static Match CreateMatch(int fromCluster, int toCluster, int[,] data)
@@ -139,11 +136,11 @@ namespace teltetro.Services
         /// Removes both clusters from every list and sets their rows and columns to int.MinValue,
         /// so neither can be matched again in either role.
         /// </summary>
-        private static void RemoveConnection(int fromCluster, int toCluster, Dictionary<int, IList<int>> inConnection, Dictionary<int, IList<int>> allOutCnn, int[,] data)
+        private static void RemoveConnection(int fromCluster, int toCluster, Dictionary<int, IList<int>> inConnection, Dictionary<int, IList<int>> outConnection, int[,] data)
         {
             // Both maps must hold the same number of links before removal, since each link is
             // listed once in each map.
-            Check.AssertException(allOutCnn.Sum(y => y.Value.Count) == inConnection.Sum(y => y.Value.Count), "dsfsdaff");
+            Check.AssertException(outConnection.Sum(y => y.Value.Count) == inConnection.Sum(y => y.Value.Count), "dsfsdaff");
             foreach (var i in inConnection)
             {
                 if (i.Key == fromCluster || i.Key == toCluster)
@@ -154,7 +151,7 @@ namespace teltetro.Services
                 i.Value.Remove(fromCluster);
                 i.Value.Remove(toCluster);
             }
-            foreach (var j in allOutCnn)
+            foreach (var j in outConnection)
             {
                 if (j.Key == fromCluster || j.Key == toCluster)
                 {
@@ -177,38 +174,38 @@ namespace teltetro.Services
 
         private static int[,] eliminateAtoADistances(int[,] data)
         {
-            for (int ia = 0; ia < data.GetLength(0); ia++)
+            for (int i = 0; i < data.GetLength(0); i++)
             {
-                data[ia, ia] = int.MinValue;
+                data[i, i] = int.MinValue;
             }
             return data;
         }
 
         /// <summary>
-        /// Keeps only the higher-scored direction of a mutual pair; on a tie the ii to ji link is
+        /// Keeps only the higher-scored direction of a mutual pair; on a tie the i to j link is
         /// dropped, so the pair loses one side either way.
         /// </summary>
         private static int[,] eliminateTwoFaceConnection(int[,] data)
         {
-            for (int ii = 0; ii < data.GetLength(0); ii++)
+            for (int i = 0; i < data.GetLength(0); i++)
             {
-                for (int ji = 0; ji < data.GetLength(1); ji++)
+                for (int j = 0; j < data.GetLength(1); j++)
                 {
-                    if (data[ii, ji] > int.MinValue && data[ji, ii] > int.MinValue)
+                    if (data[i, j] > int.MinValue && data[j, i] > int.MinValue)
                     {
                         // The diagonal is skipped here and cleared afterwards by
                         // eliminateAtoADistances.
-                        if (ii == ji)
+                        if (i == j)
                         {
                             continue;
                         }
-                        if (data[ii, ji] > data[ji, ii])
+                        if (data[i, j] > data[j, i])
                         {
-                            data[ji, ii] = int.MinValue;
+                            data[j, i] = int.MinValue;
                         }
                         else
                         {
-                            data[ii, ji] = int.MinValue;
+                            data[i, j] = int.MinValue;
                         }
                     }
                 }
@@ -275,7 +272,7 @@ namespace teltetro.Services
         /// </summary>
         public Match[] FindMatch(int[,] data)
         {
-            var m = new List<Match>();
+            var matches = new List<Match>();
             // Mutual links are removed first so each pair of clusters keeps a single direction
             // before the maps are built.
             data = eliminateTwoFaceConnection(data);
@@ -290,13 +287,13 @@ namespace teltetro.Services
             bool wentUndeterministic;
             do
             {
-                var before = m.Count;
-                m.AddRange(eleminateMultipleConnectionDeterministic(data, outConnection, inConnection));
+                var before = matches.Count;
+                matches.AddRange(eliminateMultipleConnectionDeterministic(data, outConnection, inConnection));
                 // The swapped maps go with the transposed scores; their matches are turned round.
-                m.AddRange(eleminateMultipleConnectionDeterministic(transpose(data), inConnection, outConnection)
+                matches.AddRange(eliminateMultipleConnectionDeterministic(transpose(data), inConnection, outConnection)
                     .Select(x => new Match { FromIndex = x.ToIndex, ToIndex = x.FromIndex, Distance = x.Distance }));
                 transpose(data);
-                var after = m.Count;
+                var after = matches.Count;
                 wentDeterministic = after > before;
 
                 // Only lists longer than one count; single leftover links with no deterministic
@@ -327,7 +324,7 @@ namespace teltetro.Services
 
             } while (wentDeterministic || wentUndeterministic);
 
-            return m.ToArray();
+            return matches.ToArray();
         }
 
         #endregion
