@@ -28,7 +28,7 @@ namespace teltetro.Services
         public IResetHandlerService ResetHandlerService
         {
             get { return null; }
-            set { value.Reset += value_Reset; }
+            set { value.Reset += OnReset; }
         }
 
         private readonly Dictionary<string, ImageEntry> m_entryById = new Dictionary<string, ImageEntry>();
@@ -43,7 +43,7 @@ namespace teltetro.Services
         /// <summary>
         /// Reset runs on the raising thread, not through the dispatcher.
         /// </summary>
-        private void value_Reset(object sender, System.EventArgs e)
+        private void OnReset(object sender, System.EventArgs e)
         {
             Images.Clear();
             m_entryById.Clear();
