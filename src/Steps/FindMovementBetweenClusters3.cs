@@ -223,12 +223,6 @@ namespace teltetro.Steps
 
         }
 
-      var test = new Dictionary<Steps.Cluster, double>[m_referenceClusters.Count];
-      for (var i = 0; i < m_referenceClusters.Count; i++)
-      {
-        test[i] = new Dictionary<Steps.Cluster, double>();
-      }
-
       IList<Steps.Cluster> ret = new List<Steps.Cluster>();
 
       // m_oldCluster is already cleared, so nothing carries over to the next call.
@@ -243,7 +237,7 @@ namespace teltetro.Steps
       var list = (cluster.Select(p =>
           new
           {
-            DistanceToClusert = MatchFunction(p, m_rootCluster),
+            DistanceToRootCluster = MatchFunction(p, m_rootCluster),
             Cluster = p,
             OtherClusters = m_referenceClusters.Select(c =>
                     new
@@ -251,7 +245,7 @@ namespace teltetro.Steps
                       Cluster = c,
                       Distance = MatchFunction(c, p)
                     }).ToArray()
-          }).OrderBy(x => x.DistanceToClusert)).ToList();
+          }).OrderBy(x => x.DistanceToRootCluster)).ToList();
       while (list.Count > 0)
       {
 
@@ -260,7 +254,7 @@ namespace teltetro.Steps
         list.RemoveAt(0);
         // Takes the following entries while their score lies within percent of first's. With 10
         // percent and a score of -20, that is up to -18.
-        var restList = list.TakeWhile(c => c.DistanceToClusert - first.DistanceToClusert <= Math.Abs(first.DistanceToClusert) * PossibleMatchingPointsDifferentsPercent / 100.0).ToArray();
+        var restList = list.TakeWhile(c => c.DistanceToRootCluster - first.DistanceToRootCluster <= Math.Abs(first.DistanceToRootCluster) * PossibleMatchingPointsDifferentsPercent / 100.0).ToArray();
         // With a single candidate, it is linked to first and removed so it can't be matched again;
         // first is not kept.
         if (restList.Length == 1)

@@ -96,9 +96,7 @@ namespace teltetro.Steps
                 }
             }
 
-            IList<Cluster> movement = FindMovement();
-
-            return movement;
+            return FindMovement();
         }
 
         private void OnReset(object sender, EventArgs args)
@@ -243,11 +241,10 @@ namespace teltetro.Steps
             }
 
             // Remove Cluster that are too old
-            int maxTime = MaxFramesBetweenTwoCluster;
             int time = TimeService.GetTime();
             // Clusters more than MaxFramesBetweenTwoCluster+1 frames old, which no match allows,
             // are dropped before the matrix is built.
-            m_availableClusters.RemoveAll(c => (time - c.Time) > maxTime + 1);
+            m_availableClusters.RemoveAll(c => (time - c.Time) > MaxFramesBetweenTwoCluster + 1);
 
             IList<Cluster> foundations = new List<Cluster>();
             IList<Cluster> endpoints = new List<Cluster>();
@@ -256,7 +253,7 @@ namespace teltetro.Steps
             // int.MinValue.
             int[,] costMap = new int[m_availableClusters.Count, m_availableClusters.Count];
 
-            Cluster[] test = m_availableClusters.ToArray();
+            Cluster[] clusters = m_availableClusters.ToArray();
            
             // very senseless way to calculate it :)
 
@@ -268,14 +265,14 @@ namespace teltetro.Steps
                 robustnessNormalizationValues[0] = 1.0;
                 for (int i = 1; i < NumberOfFramesUsedForRobustnessCalculation; ++i)
                 {
-                    robustnessNormalizationValues[i] = robustnessNormalizationValues[i - 1] + (1.0 / ((double)(i + 1) * (double)(i + 1)));
+                    robustnessNormalizationValues[i] = robustnessNormalizationValues[i - 1] + (1.0 / ((double)(i + 1) * (i + 1)));
                 }
             }
 
-            for (int i = 0; i < test.Length; i++)
+            for (int i = 0; i < clusters.Length; i++)
             {
                 // create a cost map that only depend on matching functions between clusters.
-                for (int j = 0; j < test.Length; j++)
+                for (int j = 0; j < clusters.Length; j++)
                 {
                     double cost = 0.0;
 
@@ -283,17 +280,17 @@ namespace teltetro.Steps
                     {
                         // wir nehmen uns ggf. alle vorangegangenen Cluster her.
 
-                        int previous = 1; // previous[0] == test[j], previous[1] ist der davor im Movement, ..
+                        int previous = 1; // previous[0] == clusters[j], previous[1] ist der davor im Movement, ..
 
 
-                        // Walks test[j] and its predecessors. Only the first link checks time and
+                        // Walks clusters[j] and its predecessors. Only the first link checks time and
                         // distance, deeper links compare only colour and size, and each link is
                         // weighted 1/k² for k = 1, 2, ....
-                        foreach (Cluster previousCluster in test[j])
+                        foreach (Cluster previousCluster in clusters[j])
                         {
-                            cost += MatchFunction(test[i], previousCluster, previous > 1) *
+                            cost += MatchFunction(clusters[i], previousCluster, previous > 1) *
                                     1000 /* because of tiny numbers */ *
-                                    (1.0 / ((double)previous * (double)previous));
+                                    (1.0 / ((double)previous * previous));
                             previous += 1;
 
                             // One failed link makes the whole cost MinValue or negative infinity,
@@ -320,7 +317,7 @@ namespace teltetro.Steps
                     }
                     else
                     {
-                        cost = MatchFunction(test[i], test[j]) * 1000;
+                        cost = MatchFunction(clusters[i], clusters[j]) * 1000;
                     }
 
                     // Costs are multiplied by 1000 before truncation so that fractional scores
@@ -330,15 +327,12 @@ namespace teltetro.Steps
                 }
             }
 
-            var getMatches = this.DoMatchingService.FindMatch(costMap);
+            var matches = this.DoMatchingService.FindMatch(costMap);
 
-            foreach (var getMatch in getMatches)
+            foreach (var match in matches)
             {
-                var toIndex = getMatch.ToIndex;
-                var fromIndex = getMatch.FromIndex;
-
-                var foundation = test[fromIndex];
-                var endpoint = test[toIndex];
+                var foundation = clusters[match.FromIndex];
+                var endpoint = clusters[match.ToIndex];
 
                 // FromIndex is the newer cluster and ToIndex the older one it continues. The older
                 // one is removed below so it cannot be matched twice in later frames.
@@ -349,9 +343,9 @@ namespace teltetro.Steps
             }
 
             // Remove endpoints
-            foreach (Cluster foundation in endpoints)
+            foreach (Cluster endpoint in endpoints)
             {
-                m_availableClusters.Remove(foundation);
+                m_availableClusters.Remove(endpoint);
             }
 
             //Now we can return all movements found:

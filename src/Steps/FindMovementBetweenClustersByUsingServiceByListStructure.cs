@@ -87,10 +87,7 @@ namespace teltetro.Steps
                     m_availableClusters.Add(new Cluster(c, TimeService.GetTime()));
                 }
             
-            var movements = FindMovement();
-            
-
-            return movements;
+            return FindMovement();
         }
 
         private void OnReset(object sender, EventArgs args)
@@ -218,39 +215,38 @@ namespace teltetro.Steps
 
             // Example: at time 20 with the default of 8, clusters stamped 11 or earlier are
             // discarded.
-            var maxTime = MaxFramesBetweenTwoCluster;
             var time = TimeService.GetTime();
 
-            m_availableClusters.RemoveAll(c => (time - c.Time) > maxTime );
+            m_availableClusters.RemoveAll(c => (time - c.Time) > MaxFramesBetweenTwoCluster );
 
             var removedPreviousClusters = new List<Cluster>();
 
 
 
-            var clusters2 = m_availableClusters.ToArray();
+            var clusters = m_availableClusters.ToArray();
 
             var data = new MatchingServiceInputData();
 
 
             // Start and target use indices past every cluster index, so they never clash with a
             // real node.
-            int startTimeIndex = clusters2.Length +1;
-            int targetTimeIndex = clusters2.Length + 2;
+            int startTimeIndex = clusters.Length +1;
+            int targetTimeIndex = clusters.Length + 2;
 
             data.StartIndex = startTimeIndex;
             data.TargetIndex = targetTimeIndex;
 
 
-            var tmpArc = new List<MatchingServiceInputData.Arc>();
+            var arcs = new List<MatchingServiceInputData.Arc>();
 
-            for (int j = 0; j < clusters2.Length; j++)
-                for (int i = 0; i < clusters2.Length; i++)
+            for (int j = 0; j < clusters.Length; j++)
+                for (int i = 0; i < clusters.Length; i++)
                 {
-                    var matchProb = MatchFunction(clusters2[j], clusters2[i]);
+                    var matchProb = MatchFunction(clusters[j], clusters[i]);
 
                     if (matchProb == Double.MinValue) continue;
 
-                    tmpArc.Add(new MatchingServiceInputData.Arc
+                    arcs.Add(new MatchingServiceInputData.Arc
                                    {
                                        Capacity = 1, 
                                        Cost = (int) Math.Min(matchProb * -1, int.MaxValue), 
@@ -260,8 +256,8 @@ namespace teltetro.Steps
 
                    // Start and target arcs are added once a cluster, so that a cluster gets at
                    // most one successor and one predecessor.
-                   if (!tmpArc.Any(a => a.FromIndex == startTimeIndex && a.ToIndex == j))
-                       tmpArc.Add(new MatchingServiceInputData.Arc
+                   if (!arcs.Any(a => a.FromIndex == startTimeIndex && a.ToIndex == j))
+                       arcs.Add(new MatchingServiceInputData.Arc
                                       {
                                           Capacity = 1,
                                           Cost = 0,
@@ -269,8 +265,8 @@ namespace teltetro.Steps
                                           ToIndex = j
                                       });
 
-                    if (!tmpArc.Any(a => a.FromIndex == i && a.ToIndex == targetTimeIndex))
-                        tmpArc.Add(new MatchingServiceInputData.Arc
+                    if (!arcs.Any(a => a.FromIndex == i && a.ToIndex == targetTimeIndex))
+                        arcs.Add(new MatchingServiceInputData.Arc
                                        {
                                            Capacity = 1,
                                            Cost = 0,
@@ -280,30 +276,26 @@ namespace teltetro.Steps
 
                 }
 
-            data.Arcs = tmpArc.ToArray();
+            data.Arcs = arcs.ToArray();
 
             var results = DoMatchingService.FindMatch(data);
 
             foreach(var match in results)
             {
-                var fromIndex = match.FromIndex;
-                var toIndex = match.ToIndex;
-
-                
                 // Each matched arc makes its target cluster a descendant of its source cluster.
-                var descendendCluster = clusters2[toIndex];
-                var ancestorCluster = clusters2[fromIndex];
+                var descendantCluster = clusters[match.ToIndex];
+                var ancestorCluster = clusters[match.FromIndex];
 
-                descendendCluster.PreviousCluster = ancestorCluster;
+                descendantCluster.PreviousCluster = ancestorCluster;
 
-                resultingMovements.Add(descendendCluster);
+                resultingMovements.Add(descendantCluster);
                 removedPreviousClusters.Add(ancestorCluster);
 
             }
 
             // Ancestors leave the pool so they cannot be matched again in later frames.
-            foreach(var cr in removedPreviousClusters)
-                m_availableClusters.Remove(cr);
+            foreach(var ancestorCluster in removedPreviousClusters)
+                m_availableClusters.Remove(ancestorCluster);
 
             StatisticValuesProviderService.SetStatisticValue("Movements.Found", resultingMovements.Count);
             return resultingMovements;

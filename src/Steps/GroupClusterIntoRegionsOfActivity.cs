@@ -18,7 +18,7 @@ namespace teltetro.Steps
     {
         private int _cloudRadius;
         private int _deGrowingRate;
-        private int _groingRate;
+        private int _growingRate;
         private IImageLocatorService _imageLocatorService;
         private string _labImageProviderId;
         private bool _isEnable;
@@ -47,8 +47,8 @@ namespace teltetro.Steps
         [ConfigurableNumericValue(Name = "GrowingRate", RangeFrom = 1, RangeTo = 7)]
         public int GrowingRate
         {
-            get { return _groingRate; }
-            set { _groingRate = value; }
+            get { return _growingRate; }
+            set { _growingRate = value; }
         }
 
         [ServiceRequest(IsOptional = true)]
@@ -113,12 +113,11 @@ namespace teltetro.Steps
 
                     foreach (var cloud in m_clouds)
                     {
-                        MovementCloud currentCloud = cloud;
                         if (hasBeenAdded)
                         {
                             break;
                         }
-                        if (currentCloud.TryToAddMovement(cluster, cluster.PreviousCluster))
+                        if (cloud.TryToAddMovement(cluster, cluster.PreviousCluster))
                         {
                             hasBeenAdded = true;
                         }
@@ -135,13 +134,12 @@ namespace teltetro.Steps
                 }
                 foreach (var cloud in m_clouds)
                 {
-                    MovementCloud currentCloud = cloud;
-                    currentCloud.CloudRadius = CloudRadius;
-                    currentCloud.DeGrowingRate = DeGrowingRate;
-                    currentCloud.GrowingRate = GrowingRate;
+                    cloud.CloudRadius = CloudRadius;
+                    cloud.DeGrowingRate = DeGrowingRate;
+                    cloud.GrowingRate = GrowingRate;
                     // Every region ages each frame, also the ones that just grew; growth only
                     // offsets the loss.
-                    currentCloud.DeGrowIfNobodyAdded();
+                    cloud.DeGrowIfNobodyAdded();
                 }
 
                 // A region with two points or fewer no longer forms a hull and is dropped.
@@ -153,8 +151,7 @@ namespace teltetro.Steps
                 {
                     foreach (var cloud in m_clouds)
                     {
-                        MovementCloud currentCloud = cloud;
-                        image.DrawPolyline(currentCloud.Points.ToArray(), true, HullColor, 2);
+                        image.DrawPolyline(cloud.Points.ToArray(), true, HullColor, 2);
                     }
                 }
             }

@@ -71,8 +71,7 @@ namespace teltetro.Steps
                 }
             }
 
-            var ret = FindMovement();
-            return ret;
+            return FindMovement();
 
         }
 
@@ -194,20 +193,18 @@ namespace teltetro.Steps
                 return null;
             }
 
-            var maxTime = MaxFramesBetweenTwoCluster;
             var time = TimeService.GetTime();
             // Clusters older than the frame limit can never match, so they are dropped before the
             // search.
-            m_availableClusters.RemoveAll(c => (time - c.Time) > maxTime);
+            m_availableClusters.RemoveAll(c => (time - c.Time) > MaxFramesBetweenTwoCluster);
 
 
             IList<Cluster> newMovement = new List<Cluster>();
             IList<Cluster> clustersToRemove = new List<Cluster>();
             var sortedClusters = new List<Cluster>(m_availableClusters);
             var usedClusters = new List<Cluster>();
-            foreach (var item in m_availableClusters)
+            foreach (var firstCluster in m_availableClusters)
             {
-                var firstCluster = item;
                 if (firstCluster == null
                     || usedClusters.Contains(firstCluster))
                 {
@@ -241,9 +238,8 @@ namespace teltetro.Steps
                 clustersToRemove.Add(firstCluster);
             }
             // Removal is deferred because the loop above is still iterating m_availableClusters.
-            foreach (var item in clustersToRemove)
+            foreach (var cluster in clustersToRemove)
             {
-                var cluster = item;
                 m_availableClusters.Remove(cluster);
             }
 
