@@ -49,8 +49,8 @@ namespace teltetro.Steps
             Size imageSize = ImageProvider.GetImageSize();
 
             // calculate the diagonal size
-            double imageDiagonalSize = Math.Pow((double)(imageSize.Width * imageSize.Width +
-                imageSize.Height * imageSize.Height), 0.5);
+            double imageDiagonalSize = Math.Pow(imageSize.Width * imageSize.Width +
+                imageSize.Height * imageSize.Height, 0.5);
 
             // variables that keep track of the overall sum of the
             // single frames ratings an the count of how many objects

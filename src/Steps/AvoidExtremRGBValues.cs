@@ -133,20 +133,14 @@ namespace teltetro.Steps
                     bool[,] invalidRegion = ImageValidRegionProvider.InvalidRegionByRowAndColumn;
 
 
-                    // Get data of RGB Image
-                    Image<Bgr, Byte> rgbImage = toProcess;
-
-                    int width = rgbImage.Width;
-                    int height = rgbImage.Height;
-
                     // Data is the image's own buffer; writing to it changes the caller's image,
                     // which is why no copy is returned.
-                    byte[,,] data = rgbImage.Data;
+                    byte[,,] data = toProcess.Data;
 
                     unsafe
                     {
-                        int rows = rgbImage.Rows;
-                        int cols = rgbImage.Cols;
+                        int rows = toProcess.Rows;
+                        int cols = toProcess.Cols;
 
 
 
@@ -161,9 +155,9 @@ namespace teltetro.Steps
                                 
                                 // Values are read before cropping, so the range test below judges
                                 // the original pixel, not the clamped one.
-                                byte colorX = (byte)data[i, j, 0];
-                                byte colorY = (byte)data[i, j, 1];
-                                byte colorZ = (byte)data[i, j, 2];
+                                byte colorX = data[i, j, 0];
+                                byte colorY = data[i, j, 1];
+                                byte colorZ = data[i, j, 2];
 
 
                                 //Intern RGB
@@ -180,16 +174,15 @@ namespace teltetro.Steps
 
                                 if (IgnoreExtremeRGBValues)
                                 {
-                                    // Despite its name this is true when the pixel is out of
-                                    // range. The limits are exclusive, so with defaults 1 and 255
-                                    // a channel equal to 1 or 255 counts as out of range.
-                                    bool colorInRange = !(colorX < MaxXValue && colorX > MinXValue &&
+                                    // The limits are exclusive, so with defaults 1 and 255 a
+                                    // channel equal to 1 or 255 counts as out of range.
+                                    bool colorOutOfRange = !(colorX < MaxXValue && colorX > MinXValue &&
                                                         colorY < MaxYValue && colorY > MinYValue &&
                                                         (colorZ < MaxZValue && colorZ > MinZValue));
 
                                     // Only sets or clears each cell from this step's own test,
                                     // overwriting whatever an earlier step wrote for that pixel.
-                                    invalidRegion[i, j] = colorInRange;
+                                    invalidRegion[i, j] = colorOutOfRange;
 
                                 }
 
@@ -201,8 +194,6 @@ namespace teltetro.Steps
                             ImageProviderService.SetImage(ImageProviderId, toProcess.Convert<Lab, byte>());
                         }
                     }
-
-                    toProcess = rgbImage;
 
                 }
             }

@@ -74,8 +74,6 @@ namespace teltetro.Steps
 
             IList<IList<ColoredPoint>> nonAnalyzedClusters = new List<IList<ColoredPoint>>();
 
-            int k = RasterSize;
-
             
           
             // Partial blocks at the edges are dropped: width 50 with raster 20 gives two columns.

@@ -69,9 +69,9 @@ namespace teltetro.Steps
                             // Manhattan distance is the sum of the three channels, in the range
                             // 0..765, e.g. 10+20+30 = 60, which passes the default range of 50 to
                             // 500.
-                            distance = System.Math.Abs((short)rgbData[row, col, 0])
-                                          + System.Math.Abs((short)rgbData[row, col, 1])
-                                          + System.Math.Abs((short)rgbData[row, col, 2]);
+                            distance = System.Math.Abs(rgbData[row, col, 0])
+                                          + System.Math.Abs(rgbData[row, col, 1])
+                                          + System.Math.Abs(rgbData[row, col, 2]);
                         }
                         else
                         {

@@ -42,7 +42,7 @@ namespace teltetro.Steps
                     int frames = (int)entry.Value;
                     
                     // Whole seconds. For example, 25 frames at 10 fps gives 2.
-                    int secs = (int)((double)frames / (double)FramesPerSeconds);
+                    int secs = (int)((double)frames / FramesPerSeconds);
                     // Leftover frames as milliseconds: 25 % 10 = 5 frames, 5 × 100 ms = 500 ms,
                     // giving 00:00:02:500.
                     int ms = (int) ((1000d / FramesPerSeconds) * (frames % FramesPerSeconds));

@@ -70,14 +70,14 @@ namespace teltetro.Steps
                 map[i] = (int)data;
             }
             byte[, ,] graydata = img.Data;
-            byte[, ,] graydata_2 = equlized.Data;
+            byte[, ,] equalizedData = equlized.Data;
             for (int k = 0; k < img.Width; k++)
             {
                 for (int l = 0; l < img.Height; l++)
                 {
                     // Rounding can push the last entry just past 255. In that case the byte cast
                     // wraps it to a small value.
-                    graydata_2[l, k, 0] = (byte)map[graydata[l, k, 0]];
+                    equalizedData[l, k, 0] = (byte)map[graydata[l, k, 0]];
                 }
             }
             return equlized;
