@@ -303,11 +303,10 @@ namespace teltetro.CaptureSources
             }
             else
             {
-                Random rand = m_random;
                 // Each step ranges from -Distance up to Distance minus one, so it leans one unit
                 // toward negative; a negative Distance throws.
-                XDirection = rand.Next(-Distance, Distance);
-                YDirection = rand.Next(-Distance, Distance);
+                XDirection = m_random.Next(-Distance, Distance);
+                YDirection = m_random.Next(-Distance, Distance);
             }
 
             // Linear mode moves Speed pixels to the right per frame with no boundary handling.
@@ -388,21 +387,20 @@ namespace teltetro.CaptureSources
     {
         public override void CalculateForNextFrame(int imageWidth, int imageHeight, int minVelocity, int maxVelocity)
         {
-            Random rand = m_random;
             // Values 6 to 10 out of 0 to 10 count as true, roughly 45 percent.
-            var xVelocityIsPositive = rand.Next(0, 11) > 5;
-            var yVelocityIsPositive = rand.Next(0, 11) > 5;
+            var xVelocityIsPositive = m_random.Next(0, 11) > 5;
+            var yVelocityIsPositive = m_random.Next(0, 11) > 5;
             // A true flag makes the velocity negative; the magnitude ranges from minVelocity to
             // maxVelocity minus one, and equal bounds give exactly minVelocity.
-            var xVelocity = rand.Next(minVelocity, maxVelocity) * (xVelocityIsPositive ? -1 : 1);
-            var yVelocity = rand.Next(minVelocity, maxVelocity) * (yVelocityIsPositive ? -1 : 1);
+            var xVelocity = m_random.Next(minVelocity, maxVelocity) * (xVelocityIsPositive ? -1 : 1);
+            var yVelocity = m_random.Next(minVelocity, maxVelocity) * (yVelocityIsPositive ? -1 : 1);
             Point = new System.Drawing.Point(Point.X + xVelocity, Point.Y + yVelocity);
             // A circle that leaves the image entirely is placed again at a random position inside
             // it rather than bouncing.
             if (Point.X + Radius < 0 || Point.X - Radius > imageWidth || Point.Y + Radius < 0 ||
                 Point.Y - Radius > imageHeight)
             {
-                Point = new System.Drawing.Point(rand.Next(0, imageWidth), rand.Next(0, imageHeight));
+                Point = new System.Drawing.Point(m_random.Next(0, imageWidth), m_random.Next(0, imageHeight));
             }
         }
     }

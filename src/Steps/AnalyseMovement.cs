@@ -172,8 +172,7 @@ namespace teltetro.Steps
       // and the coverage average published in CalculateActivity must already include this frame.
       CalcCardinalPointsMovement(toProcess);
       CalculateCoverageRation(toProcess);
-      List<Cluster> filteredClusters = CalculateActivity(true, toProcess);
-      return filteredClusters;
+      return CalculateActivity(true, toProcess);
     }
 
     /// <summary>

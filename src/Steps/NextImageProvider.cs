@@ -160,8 +160,7 @@ namespace teltetro.Steps
 			{
 				if (m_src != null)
 				{
-					Image<Bgr, byte> newImg = m_src.QueryImage();
-					m_img = newImg;
+					m_img = m_src.QueryImage();
 					m_are.Set();
 				}
 
