@@ -28,7 +28,7 @@ namespace teltetro.Services
         {
             // This is a reference comparison, so setting the same source again raises no event.
             bool sourceChanged = currentCaptureSource != m_currentCaptureSource;
-            ICaptureSource oldCaputreSource = m_currentCaptureSource;
+            ICaptureSource oldCaptureSource = m_currentCaptureSource;
             // The field is updated before the event is raised, so handlers that query
             // GetCurrentCaptureSource see the new source.
             m_currentCaptureSource = currentCaptureSource;
@@ -38,7 +38,7 @@ namespace teltetro.Services
                                             new CaptureSourceInformationEventArgs
                                                 {
                                                     NewCaptureSource = currentCaptureSource,
-                                                    OldCaptureSource = oldCaputreSource
+                                                    OldCaptureSource = oldCaptureSource
                                                 });
             }
         }

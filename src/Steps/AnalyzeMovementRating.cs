@@ -65,7 +65,7 @@ namespace teltetro.Steps
                 // calculate the mouvement percent
             
                 // get mouvement distance
-                double mouventDistance = cluster.GetCumulatedMovementDistance( HistoryDeepness );
+                double movementDistance = cluster.GetCumulatedMovementDistance( HistoryDeepness );
                 // Net displacement over the same history depth as the cumulated path length above.
                 double overallPositionDistance = cluster.GetPosChangeDistance( HistoryDeepness );
                 // Largest possible path, e.g. 10 frames in a 320x240 image gives 10 * 400 = 4000
@@ -75,11 +75,11 @@ namespace teltetro.Steps
                 // factor that decreases mouvements that go back and forward
                 // at the same time the anti factor for corner movements
                 // A cluster that did not move has both distances 0 and gets the factor 0.
-                double badMovementProofFactor = mouventDistance + overallPositionDistance == 0 ? 0 :
-                    ( mouventDistance - overallPositionDistance ) / 
-                    ( mouventDistance + overallPositionDistance );
+                double badMovementProofFactor = movementDistance + overallPositionDistance == 0 ? 0 :
+                    ( movementDistance - overallPositionDistance ) / 
+                    ( movementDistance + overallPositionDistance );
 
-                double percentMouvementDistance = mouventDistance * badMovementProofFactor;
+                double percentMouvementDistance = movementDistance * badMovementProofFactor;
 
                 double percentAbsPositionDistance =
                     percentMouvementDistance / maximalDistance;
@@ -131,16 +131,16 @@ namespace teltetro.Steps
             theResult.TotalMovementOfAllClusters = allSingleMovement;
 
             // calculate the averagemovement of all clusters
-            double allVerSingleMovement = 0.0;
+            double averageSingleMovement = 0.0;
             foreach (Cluster cluster in toProcess)
             {
-                allVerSingleMovement += cluster.DistanceToPreviousCluster;
+                averageSingleMovement += cluster.DistanceToPreviousCluster;
             }
             if (toProcess.Count != 0)
             {
-                allVerSingleMovement /= toProcess.Count;
+                averageSingleMovement /= toProcess.Count;
             }
-            theResult.AverageMovementOfAllClusters = allVerSingleMovement;
+            theResult.AverageMovementOfAllClusters = averageSingleMovement;
 
             // calculate the average movement in relation to the clusters size
             double averageMovementInClusterSizeProportion = 0.0;

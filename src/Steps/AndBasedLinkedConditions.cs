@@ -53,9 +53,9 @@ namespace teltetro.Steps
         /// </summary>
         public override bool IsTrue(int value)
         {
-            foreach (var conditon in m_conditions)
+            foreach (var condition in m_conditions)
             {
-                if (!conditon.IsTrue(value))
+                if (!condition.IsTrue(value))
                 {
                     return false;
                 }

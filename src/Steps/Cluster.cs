@@ -219,18 +219,18 @@ namespace teltetro.Steps
                 relatedClusters.Add(clusterTmp);
                 clusterTmp = clusterTmp.PreviousCluster;
             }
-            var orginalDistance = getDistance(this, relatedClusters[relatedClusters.Count - 1]);
+            var distanceToLast = getDistance(this, relatedClusters[relatedClusters.Count - 1]);
             // With more than two collected clusters, the shorter of the distances to the last and
             // second-last collected is returned.
             if (relatedClusters.Count > 2)
             {
-                var originalDistance2 = getDistance(this, relatedClusters[relatedClusters.Count - 2]);
-                if (originalDistance2 < orginalDistance)
+                var distanceToSecondLast = getDistance(this, relatedClusters[relatedClusters.Count - 2]);
+                if (distanceToSecondLast < distanceToLast)
                 {
-                    return originalDistance2;
+                    return distanceToSecondLast;
                 }
             }
-            return orginalDistance;
+            return distanceToLast;
         }
 
         private static double getDistance(Cluster c1, Cluster c2)

@@ -101,14 +101,14 @@ namespace teltetro.Steps
                 {
                     var i_value = (int)value;
 
-                    foreach (var conditon in m_conditions)
+                    foreach (var condition in m_conditions)
                     {
                         // First match wins, so overlapping ranges resolve by line order, e.g. 50
                         // matches "Normal Emotion" and not "Bad Emotion" only because the first
                         // line says "< 50".
-                        if (conditon.IsTrue(i_value))
+                        if (condition.IsTrue(i_value))
                         {
-                            StatisticValuesProviderService.SetStatisticValue(StatisticValueOutputField,conditon.TrueConditionResult.Value);
+                            StatisticValuesProviderService.SetStatisticValue(StatisticValueOutputField,condition.TrueConditionResult.Value);
                             // If no line matches, the output field keeps whatever value it held
                             // before.
                             return toProcess;

@@ -31,11 +31,11 @@ namespace teltetro.Steps
             Image<Bgr, byte> result = toProcess;
             if (IsEnable)
             {
-                Image<Bgr, byte> histogramEquailzedImage = new Image<Bgr, byte>(new System.Drawing.Size(toProcess.Width, toProcess.Height));
-                histogramEquailzedImage[0] = HistEqualize(toProcess[0]);
-                histogramEquailzedImage[1] = HistEqualize(toProcess[1]);
-                histogramEquailzedImage[2] = HistEqualize(toProcess[2]);
-                result = histogramEquailzedImage;
+                Image<Bgr, byte> histogramEqualizedImage = new Image<Bgr, byte>(new System.Drawing.Size(toProcess.Width, toProcess.Height));
+                histogramEqualizedImage[0] = HistEqualize(toProcess[0]);
+                histogramEqualizedImage[1] = HistEqualize(toProcess[1]);
+                histogramEqualizedImage[2] = HistEqualize(toProcess[2]);
+                result = histogramEqualizedImage;
             }
             if (ForwardImageToImageProvider && ImageProviderService != null)
             {
@@ -51,26 +51,26 @@ namespace teltetro.Steps
         /// </summary>
         private Image<Gray, byte> HistEqualize(Image<Gray, byte> img)
         {
-            Histogram graykHistogram = new Histogram(256, new RangeF(0, 256));
-            graykHistogram.Accumulate(new IImage[] { img });
+            Histogram grayHistogram = new Histogram(256, new RangeF(0, 256));
+            grayHistogram.Accumulate(new IImage[] { img });
             // After normalising, the bins sum to 1, so the running sum times 255 ends at about
             // 255.
-            graykHistogram.Normalize(1);
-            Image<Gray, byte> equlized = new Image<Gray, byte>(img.Size);
+            grayHistogram.Normalize(1);
+            Image<Gray, byte> equalized = new Image<Gray, byte>(img.Size);
             double[] pmap = new double[256];
             int[] map = new int[256];
-            pmap[0] = 255.0 * graykHistogram[0];
+            pmap[0] = 255.0 * grayHistogram[0];
             // The running sum is truncated to an int, e.g. a cumulative share of 0.5 maps the
             // level to 127.
             map[0] = (int)pmap[0];
             for (int i = 1; i < 256; i++)
             {
-                double data = pmap[i - 1] + 255.0 * graykHistogram[i];
+                double data = pmap[i - 1] + 255.0 * grayHistogram[i];
                 pmap[i] = data;
                 map[i] = (int)data;
             }
             byte[, ,] graydata = img.Data;
-            byte[, ,] equalizedData = equlized.Data;
+            byte[, ,] equalizedData = equalized.Data;
             for (int k = 0; k < img.Width; k++)
             {
                 for (int l = 0; l < img.Height; l++)
@@ -80,7 +80,7 @@ namespace teltetro.Steps
                     equalizedData[l, k, 0] = (byte)map[graydata[l, k, 0]];
                 }
             }
-            return equlized;
+            return equalized;
         }
     }
 }

@@ -99,7 +99,7 @@ namespace teltetro.Steps
                 if (value != null)
                 {
                     m_currentCaptureSourceInformationLocatorService.CurrentCaputreSourceChanged +=
-                        OnCapureSourceChanged;
+                        OnCaptureSourceChanged;
                 }
             }
         }
@@ -112,7 +112,7 @@ namespace teltetro.Steps
         /// Order matters: the outgoing source's polygons must be stored before PolygonLists is
         /// overwritten with the incoming source's polygons.
         /// </summary>
-        private void OnCapureSourceChanged(object sender, CaptureSourceInformationEventArgs e)
+        private void OnCaptureSourceChanged(object sender, CaptureSourceInformationEventArgs e)
         {
             SavePoints(e.OldCaptureSource);
             LoadPoints(e.NewCaptureSource);
@@ -132,17 +132,17 @@ namespace teltetro.Steps
             DeadRegionsByCaptureSource = new ObservableCollection<RegionFilterDataByCaptureSource>();
         }
 
-        private void LoadPoints(ICaptureSource iCaptureSource)
+        private void LoadPoints(ICaptureSource captureSource)
         {
-            if (iCaptureSource != null)
+            if (captureSource != null)
             {
-                var matchingPolygonsForCapureSource = DeadRegionsByCaptureSource.Where(x =>
+                var matchingPolygonsForCaptureSource = DeadRegionsByCaptureSource.Where(x =>
                                                                                        x.CaptureSourceName ==
-                                                                                       iCaptureSource.Name).ToArray();
+                                                                                       captureSource.Name).ToArray();
                 // The first entry whose name matches wins. A source with no entry clears the
                 // current polygons.
-                PolygonLists = matchingPolygonsForCapureSource.Length > 0
-                                   ? matchingPolygonsForCapureSource[0].PointsLists
+                PolygonLists = matchingPolygonsForCaptureSource.Length > 0
+                                   ? matchingPolygonsForCaptureSource[0].PointsLists
                                    : string.Empty;
             }
         }
@@ -151,22 +151,22 @@ namespace teltetro.Steps
         /// Creates an entry for a source seen for the first time, so each source name gets at most
         /// one entry added here.
         /// </summary>
-        private void SavePoints(ICaptureSource iCaptureSource)
+        private void SavePoints(ICaptureSource captureSource)
         {
-            if (iCaptureSource != null)
+            if (captureSource != null)
             {
-                var matchingPolygonsForCapureSource = DeadRegionsByCaptureSource.Where(x =>
+                var matchingPolygonsForCaptureSource = DeadRegionsByCaptureSource.Where(x =>
                                                                                        x.CaptureSourceName ==
-                                                                                       iCaptureSource.Name).ToArray();
-                if (matchingPolygonsForCapureSource.Length > 0)
+                                                                                       captureSource.Name).ToArray();
+                if (matchingPolygonsForCaptureSource.Length > 0)
                 {
-                    matchingPolygonsForCapureSource[0].PointsLists = PolygonLists;
+                    matchingPolygonsForCaptureSource[0].PointsLists = PolygonLists;
                 }
                 else
                 {
                     DeadRegionsByCaptureSource.Add(new RegionFilterDataByCaptureSource()
                                                        {
-                                                           CaptureSourceName = iCaptureSource.Name,
+                                                           CaptureSourceName = captureSource.Name,
                                                            PointsLists = PolygonLists
                                                        });
                 }

@@ -16,12 +16,12 @@ namespace teltetro.Steps
             Steps = new List<ProcessStepEntry>();
             for (var step = rootStep; step != null; step = step.GetNextStep())
             {
-                var psu = new ProcessStepEntry() { Step = step, Name = step.GetType().Name };
-                foreach (var v in cvm.GetConfigurationValues(step))
+                var entry = new ProcessStepEntry() { Step = step, Name = step.GetType().Name };
+                foreach (var value in cvm.GetConfigurationValues(step))
                 {
-                    psu.ConfigurableValues.Add(v);
+                    entry.ConfigurableValues.Add(value);
                 }
-                Steps.Add(psu);
+                Steps.Add(entry);
             }
         }
     }

@@ -36,7 +36,7 @@ namespace teltetro.Steps
 
                 // Setting the name immediately reopens the file, so assigning a filename has
                 // file-system side effects.
-                OpenFileforWrting(value);
+                OpenFileForWriting(value);
             }
         }
 
@@ -54,7 +54,7 @@ namespace teltetro.Steps
         public Boolean IsEnable { get; set; }
 
 
-        private void OpenFileforWrting(String value)
+        private void OpenFileForWriting(String value)
         {
             if (m_file != null)
             {
@@ -152,7 +152,7 @@ namespace teltetro.Steps
                 m_isHeaderWritten = false;
                 // Reopening moves the old file aside, so each reset starts a new CSV with a fresh
                 // header.
-                OpenFileforWrting(m_fileName);
+                OpenFileForWriting(m_fileName);
             }
         }
     
