@@ -77,13 +77,13 @@ namespace teltetro.CaptureSources
                 Thread.Sleep(50);
             }
             m_lock.AcquireWriterLock(Timeout.Infinite);
-            var r = m_storedImages.Dequeue();
+            var image = m_storedImages.Dequeue();
             m_lock.ReleaseWriterLock();
             for (int i = 0; i < ScaleFactor; i++)
             {
-                r = r.PyrDown();
+                image = image.PyrDown();
             }
-            return r;
+            return image;
         }
 
         public Image<Bgr, byte> QuerySmallFrame()

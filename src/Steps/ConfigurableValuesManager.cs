@@ -62,9 +62,9 @@ namespace teltetro.Steps
             if (inputObject == null)
                 return entries;
 
-            var prop = inputObject.GetType().GetProperties();
+            var properties = inputObject.GetType().GetProperties();
 
-            foreach (var property in prop)
+            foreach (var property in properties)
             {
                 foreach (var attribute in property.GetCustomAttributes(true))
                 {

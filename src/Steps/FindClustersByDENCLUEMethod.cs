@@ -52,11 +52,11 @@ namespace teltetro.Steps
         /// Gathers points reachable from p into cluster, and nulls each one in candidates so it is
         /// never assigned to a second cluster.
         /// </summary>
-        private void findNeigbours(ColoredPoint p, int row, int col, ref ColoredPoint[,] candidates, ICollection<ColoredPoint> cluster)
+        private void findNeighbours(ColoredPoint p, int row, int col, ref ColoredPoint[,] candidates, ICollection<ColoredPoint> cluster)
         {
             int sigma = Sigma;
 
-            List<KeyValuePair<Point, ColoredPoint>> ToCheck = new List<KeyValuePair<Point, ColoredPoint>>()
+            List<KeyValuePair<Point, ColoredPoint>> toCheck = new List<KeyValuePair<Point, ColoredPoint>>()
             {
                 new KeyValuePair<Point,ColoredPoint>(new Point(col,row),p)
             };
@@ -66,27 +66,25 @@ namespace teltetro.Steps
             candidates[col, row] = null;
             cluster.Add(p);
 
-            int counter = 0;
             do
             {
-                var start = ToCheck.First();
+                var start = toCheck.First();
                 // The search window is clamped to the array, e.g. with sigma 2 at column 0 it
                 // covers columns 0 to 2.
                 int rowMin = System.Math.Max(0, start.Key.Y - sigma);
                 int rowMax = System.Math.Min(candidates.GetLength(1) - 1, start.Key.Y + sigma);
                 int colMin = System.Math.Max(0, start.Key.X - sigma);
                 int colMax = System.Math.Min(candidates.GetLength(0) - 1, start.Key.X + sigma);
-                var neighboorFound = false;
+                var neighbourFound = false;
                 for (int xd = colMin; xd <= colMax; xd++)
                 {
                     for (int yd = rowMin; yd <= rowMax; yd++)
                     {
                         if (xd == start.Key.X && yd == start.Key.Y) continue;
-                        counter++;
                         var currentCandidate = candidates[xd, yd];
                         if (currentCandidate != null)
                         {
-                            neighboorFound = true;
+                            neighbourFound = true;
                             candidates[xd, yd] = null;
                             cluster.Add(currentCandidate);
                         }
@@ -95,16 +93,16 @@ namespace teltetro.Steps
 
                 // Work continues from the window corners only, not from each point found. Each
                 // find adds four entries, and the loop ends when a window finds nothing.
-                ToCheck.Remove(start);
+                toCheck.Remove(start);
 
-                if (neighboorFound)
+                if (neighbourFound)
                 {
-                    ToCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMax, rowMax), candidates[colMax, rowMax]));
-                    ToCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMin, rowMin), candidates[colMax, rowMax]));
-                    ToCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMin, rowMax), candidates[colMax, rowMax]));
-                    ToCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMax, rowMin), candidates[colMax, rowMax]));
+                    toCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMax, rowMax), candidates[colMax, rowMax]));
+                    toCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMin, rowMin), candidates[colMax, rowMax]));
+                    toCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMin, rowMax), candidates[colMax, rowMax]));
+                    toCheck.Add(new KeyValuePair<Point, ColoredPoint>(new Point(colMax, rowMin), candidates[colMax, rowMax]));
                 }
-            } while (ToCheck.Count > 0);
+            } while (toCheck.Count > 0);
         }
 
         #region implementation of ProcessStepConverterWithMeasurement
@@ -125,7 +123,7 @@ namespace teltetro.Steps
                 imageToVisualizeOn = ImageLocatorService.GetImage(VisualizeClustersInImage);
             }
 
-            int cnt = 1;
+            int clusterNumber = 1;
 
             int rowMax = toProcess.GetLength(1);
             int colMax = toProcess.GetLength(0);
@@ -135,13 +133,13 @@ namespace teltetro.Steps
                 int col = 0;
                 while (col < colMax)
                 {
-                    var cndt = toProcess[col, row];
-                    if (cndt != null)
+                    var candidate = toProcess[col, row];
+                    if (candidate != null)
                     {
                         List<ColoredPoint> cluster = new List<ColoredPoint>();
                         // This consumes the candidates in toProcess, so the caller's array is
                         // emptied of the points it clustered.
-                        findNeigbours(cndt, row, col, ref toProcess, cluster);
+                        findNeighbours(candidate, row, col, ref toProcess, cluster);
                         if (cluster.Count > 0)
                         {
                             if (!DrawOnlyValidClusters)
@@ -166,14 +164,14 @@ namespace teltetro.Steps
                                         imageToVisualizeOn.DrawPolyline(cluster.Select(g => g.P).ToArray(), true, new Lab(1000, 1000, 1000), 1);
                                         if (DrawClusterNumber)
                                         {
-                                            imageToVisualizeOn.Draw(cnt.ToString(), ref font, cndt.P, new Lab(16, 16, 16));
+                                            imageToVisualizeOn.Draw(clusterNumber.ToString(), ref font, candidate.P, new Lab(16, 16, 16));
                                         }
                                     }
                                 }
                             }
                             // The counter also rises for clusters that are rejected, so the drawn
                             // numbers can skip values.
-                            cnt++;
+                            clusterNumber++;
                         }
                     }
                     col++;

@@ -18,11 +18,11 @@ namespace teltetro.Steps
 	{
 		private Emgu.CV.Image<Bgr, byte> m_img;
 
-		private readonly AutoResetEvent m_are = new AutoResetEvent(false);
+		private readonly AutoResetEvent m_newFrame = new AutoResetEvent(false);
 
 		private ICaptureSource m_src;
 
-		private Thread m_tQueryier;
+		private Thread m_queryThread;
 
 		[ConfigurabelStringValue(Name = "ImageProviderId")]
 		public String ImageProviderId { get; set; }
@@ -62,7 +62,7 @@ namespace teltetro.Steps
 				if (_DoSynchronize)
 				{
 					// The old poller must have ended, or it would keep running beside the new one.
-					m_tQueryier.Join();
+					m_queryThread.Join();
 					_running = true;
 					createThread();
 				}
@@ -71,7 +71,7 @@ namespace teltetro.Steps
 					_running = false;
 					// Wakes any Convert call blocked in WaitOne so it does not hang after the
 					// poller stops.
-					m_are.Set();
+					m_newFrame.Set();
 				}
 			}
 		}
@@ -88,8 +88,8 @@ namespace teltetro.Steps
 
 		private void createThread()
 		{
-			m_tQueryier = new Thread(QueryFrames) { IsBackground = true };
-			m_tQueryier.Start();
+			m_queryThread = new Thread(QueryFrames) { IsBackground = true };
+			m_queryThread.Start();
 		}
 
 		protected override Image<Bgr, byte> Convert(ICaptureSource toProcess)
@@ -126,7 +126,7 @@ namespace teltetro.Steps
 
 			// Blocks until the poller signals a new frame. The event auto-resets, so each frame is
 			// consumed at most once.
-			m_are.WaitOne();
+			m_newFrame.WaitOne();
 			// One frame for all that follows, however often the poller replaces m_img meanwhile.
 			// There is none when synchronisation was switched off before the first frame came.
 			Image<Bgr, byte> img = m_img;
@@ -161,7 +161,7 @@ namespace teltetro.Steps
 				if (m_src != null)
 				{
 					m_img = m_src.QueryImage();
-					m_are.Set();
+					m_newFrame.Set();
 				}
 
 				// Roughly 24 polls per second (1000 / 42).

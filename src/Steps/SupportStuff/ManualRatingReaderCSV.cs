@@ -56,16 +56,16 @@ namespace teltetro.Steps.SupportStuff
                         // The first line is skipped as a header. Any later repeated header rows
                         // are skipped by the check below.
                         reader.ReadLine();
-                        string s;
-                        while ((s = reader.ReadLine()) != null)
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
                         {
-                            string[] tmp = s.Split(';');
-                            if (tmp[0] == "FrameNr")
+                            string[] columns = line.Split(';');
+                            if (columns[0] == "FrameNr")
                             {
                                 continue;
                             }
-                            int framenr = int.Parse(tmp[0]);
-                            int value = int.Parse(tmp[1]);
+                            int framenr = int.Parse(columns[0]);
+                            int value = int.Parse(columns[1]);
                             if (value < MinVal)
                             {
                                 MinVal = value;
