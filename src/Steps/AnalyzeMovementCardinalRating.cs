@@ -43,10 +43,10 @@ namespace teltetro.Steps
       LastResult = result;
     }
 
-    private bool IsMovingRight(IEnumerable<Cluster> m)
+    private bool IsMovingRight(IEnumerable<Cluster> history)
     {
       int deepness = 0;
-      foreach (Cluster newCluster in m)
+      foreach (Cluster newCluster in history)
       {
         if (newCluster.PreviousCluster == null)
           continue;
@@ -63,10 +63,10 @@ namespace teltetro.Steps
       return deepness > 0;
     }
 
-    private bool IsMovingTop(IEnumerable<Cluster> m)
+    private bool IsMovingTop(IEnumerable<Cluster> history)
     {
       int deepness = 0;
-      foreach (Cluster newCluster in m)
+      foreach (Cluster newCluster in history)
       {
         if (newCluster.PreviousCluster == null)
           continue;
@@ -79,10 +79,10 @@ namespace teltetro.Steps
       return deepness > 0;
     }
 
-    private bool IsMovingLeft(IEnumerable<Cluster> m)
+    private bool IsMovingLeft(IEnumerable<Cluster> history)
     {
       int deepness = 0;
-      foreach (Cluster newCluster in m)
+      foreach (Cluster newCluster in history)
       {
         if (newCluster.PreviousCluster == null)
           continue;
@@ -95,10 +95,10 @@ namespace teltetro.Steps
       return deepness > 0;
     }
 
-    private bool IsMovingBottom(IEnumerable<Cluster> m)
+    private bool IsMovingBottom(IEnumerable<Cluster> history)
     {
       int deepness = 0;
-      foreach (Cluster newCluster in m)
+      foreach (Cluster newCluster in history)
       {
         if (newCluster.PreviousCluster == null)
           continue;
