@@ -79,10 +79,10 @@ namespace teltetro.Steps
                     ( movementDistance - overallPositionDistance ) / 
                     ( movementDistance + overallPositionDistance );
 
-                double percentMouvementDistance = movementDistance * badMovementProofFactor;
+                double percentMovementDistance = movementDistance * badMovementProofFactor;
 
                 double percentAbsPositionDistance =
-                    percentMouvementDistance / maximalDistance;
+                    percentMovementDistance / maximalDistance;
 
                 // add to the overall rating
                 overallRating += percentAbsPositionDistance;
